@@ -4,8 +4,6 @@ using Carbon.Attributes;
 using Carbon.Core;
 using Carbon.Core.Pipeline;
 using Carbon.Core.Services;
-using Carbon.Encryption;
-using Carbon.Logic.Timer;
 using Carbon.Network;
 using Carbon.Online;
 using Carbon.Online.Analytics;

@@ -2,7 +2,6 @@ namespace Systems.Online.Steam
 {
 	using Carbon.Core;
 	using Carbon.Online.Tool;
-	using Console;
 	using Steamworks;
 
 	using Steam.UGC;

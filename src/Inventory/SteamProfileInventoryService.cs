@@ -49,7 +49,7 @@ namespace Systems.Online.Steam.Inventory
                 return false;
 
             var grantInventoryItemTask = new SteamGrantInventoryItemTask(Runner, marketItem);
-            grantInventoryItemTask.StateChanged += HandleItemGranted;
+            ((IRequest)grantInventoryItemTask).StateChanged += HandleItemGranted;
             return grantInventoryItemTask.Execute();
         }
 
@@ -61,7 +61,7 @@ namespace Systems.Online.Steam.Inventory
                 return false;
 
             var consumeInventoryItemTask = new SteamConsumeInventoryItemTask(Runner, marketItem, quantityToConsume);
-            consumeInventoryItemTask.StateChanged += HandleItemConsumed;
+            ((IRequest)consumeInventoryItemTask).StateChanged += HandleItemConsumed;
             return consumeInventoryItemTask.Execute();
         }
 
@@ -169,7 +169,7 @@ namespace Systems.Online.Steam.Inventory
                 mPendingInventoryUpdates.Add(update);
 
                 var getInventoryTask = new SteamGetProfileInventoryTask(Runner, mProfileInventory);
-                getInventoryTask.StateChanged += HandleProfileInventoryRetrieved;
+                ((IRequest)getInventoryTask).StateChanged += HandleProfileInventoryRetrieved;
                 return getInventoryTask.Execute();
             }
         }

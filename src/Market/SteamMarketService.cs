@@ -35,7 +35,7 @@ namespace Systems.Online.Steam.Market
         public bool GetMarketCatalog()
         {
             var request = new SteamGetMarketCatalogTask(Runner, AttributeDatabase);
-            request.StateChanged += HandleMarketCatalogRetrieved;
+            ((IRequest)request).StateChanged += HandleMarketCatalogRetrieved;
             return request.Execute();
         }
 

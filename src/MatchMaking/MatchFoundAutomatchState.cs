@@ -7,10 +7,6 @@ using Carbon.Network;
 using Carbon.Online;
 using Carbon.Online.MatchMaking;
 using Game.Common.Legacy;
-using Game.Online.Legacy;
-using Game.Online.UserPersistentData;
-using Online.Common;
-using Systems.Online.UserPersistentData;
 using Steamworks;
 
 namespace Systems.Online.Steam.MatchMaking

@@ -3,11 +3,8 @@ using Carbon.Core;
 using Carbon.Core.StateMachine;
 using Carbon.Network;
 using Game.Common.Legacy;
-using Game.Online.Legacy;
-using Game.Online.UserPersistentData;
 using Carbon.Attributes;
 using Carbon.Online.MatchMaking;
-using Systems.Online.UserPersistentData;
 using Steamworks;
 
 namespace Systems.Online.Steam.MatchMaking

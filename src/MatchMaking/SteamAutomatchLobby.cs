@@ -7,7 +7,6 @@ using Carbon.Core.IO.Streams;
 using Carbon.Network;
 using Carbon.Online;
 using Carbon.Online.MatchMaking;
-using Carbon.Simulation;
 using Carbon.Simulation.Data;
 using Game.Common;
 using Steamworks;
@@ -321,6 +320,17 @@ namespace Systems.Online.Steam.MatchMaking
                     PlayersIDsInLobbyEver = strPlayerIDs;
                 }
             }
+        }
+        // A party member in the host's prepare lobby: its playlist and MMR stay unknown (0, -1)
+        // until the host's search mode is applied.
+        public void InitializeByNormalPlayer(INetworkService networService, NetworkMessageFactory messageFactory, IFeatureServiceFacade featureServiceFacade)
+        {
+            Initialize(networService, messageFactory, null, 0, -1, featureServiceFacade.PlayerService.MMRValues);
+            InitializeSharedData(featureServiceFacade);
+            // The other members' slots are read first, so the local player takes a free slot.
+            InitializeTeammateMetaData();
+            SteamSharedData.OnLocalPlayerJoin(LocalPlayerID);
+            featureServiceFacade.LobbyService.AutomatchPrepareLobby = this;
         }
         public void Initialize(INetworkService networService, NetworkMessageFactory messageFactory, ILobbyBeacon configBeacon, uint localPlaylistBitmask, int automatchMMR, IEnumerable<KeyValuePair<Suid, int>> localPlayerMMRStats)
         {

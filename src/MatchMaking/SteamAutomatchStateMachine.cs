@@ -5,11 +5,8 @@ namespace Systems.Online.Steam.MatchMaking
     using Carbon.Core.StateMachine;
     using Carbon.Network;
     using Carbon.Online.MatchMaking;
-    using Carbon.Online.ServerBrowser;
-    using Carbon.Simulation;
     using Game.Common;
     using Game.Common.Legacy;
-    using Game.Online.Steam.ServerBrowser;
     using Steamworks;
     using System.Collections.Generic;
     using UnityEngine;

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 using Carbon.Attributes;
 using Carbon.Network;
 using Carbon.Online;
-using Carbon.Online.Lobby;
 using Carbon.Online.MatchMaking;
 using Carbon.Online.Profile;
 using Carbon.Simulation.Data;

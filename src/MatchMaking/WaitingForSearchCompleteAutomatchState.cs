@@ -2,15 +2,9 @@ using System;
 using Carbon.Core;
 using Carbon.Core.StateMachine;
 using Carbon.Network;
-using Carbon.Online.Lobby;
 using Carbon.Online.MatchMaking;
-using Fibers.Online;
 using Game.Common.Legacy;
-using Game.Online.Legacy;
-using Game.Online.Lobby;
-using Game.Online.UserPersistentData;
 using Steamworks;
-using Systems.Online.UserPersistentData;
 
 namespace Systems.Online.Steam.MatchMaking
 {

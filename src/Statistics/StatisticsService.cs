@@ -3,7 +3,6 @@ using Carbon.Core.Pipeline;
 using Carbon.Core.Services;
 using Carbon.Online;
 using Carbon.Online.Statistics;
-using Carbon.Simulation;
 using Steamworks;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Carbon.Online;
 using Carbon.Online.Storage;
-using OM=Carbon.Online.Manager;
 
 namespace Systems.Online.Steam.Storage
 {

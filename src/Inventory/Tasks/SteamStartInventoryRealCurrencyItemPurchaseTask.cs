@@ -1,7 +1,6 @@
 using Carbon.Online;
 using Carbon.Online.Inventory;
 using Carbon.Online.Market;
-using Carbon.Simulation;
 using Steamworks;
 using Systems.Online.Inventory;
 using Systems.Online.Steam;

@@ -2,7 +2,6 @@ using System;
 
 using Carbon.Network;
 using Carbon.Online;
-using Carbon.Online.Lobby;
 using Carbon.Online.MatchMaking;
 using Carbon.Online.Profile;
 using Game.Online;

@@ -1,24 +1,18 @@
 using System;
-using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 
 using Carbon.Attributes;
 using Carbon.Core.StateMachine;
 using Carbon.Network;
-using Carbon.Network.DataStructs;
 using Carbon.Online;
-using Carbon.Online.Lobby;
 using Carbon.Online.MatchMaking;
 using Carbon.Online.Profile;
-using Carbon.Online.Qos;
 using Game.Common;
 using Game.Online;
 using Systems.Online.Steam.MatchMaking;
-using Systems.Online.Steam.MatchMaking.Messages;
 using Systems.Online.Steam.Network;
 using Systems.Online.Steam.Profile;
-using Systems.Online.Steam.Qos;
 
 using UnityEngine;
 
@@ -253,6 +247,46 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
 		private void UnregisterCallbacks()
 		{
 			mLobbyCreatedHandler.Dispose();
+		}
+
+		// Turns the new lobby into the party's prepare lobby with the local player as host on a
+		// team, then starts the state machine in PrepareInLobby.
+		private void OnLobbyCreated(LobbyCreated_t result, bool ioFailure)
+		{
+			// Until the state machine exists, a cancel is only seen here.
+			if (mTaskError == SteamError.CancelledErr)
+			{
+				SteamState = eSteamState.ResultError;
+				return;
+			}
+			else if (ioFailure)
+			{
+				mTaskError = SteamError.FeatureUnvailableErr;
+				SteamState = eSteamState.ResultError;
+				return;
+			}
+
+			if (result.m_eResult != EResult.k_EResultOK)
+			{
+				OnError(result.m_eResult);
+				return;
+			}
+
+			// The playlist, MMR and rules of the lobby are set again from the search mode when
+			// PrepareInLobby enters.
+			SteamAutomatchLobby lobby = new SteamAutomatchLobby(result.m_ulSteamIDLobby);
+			lobby.Initialize(mNetworkService, mNetworkService.NetworkMessageFactory, mAutoMatchConfig, mPlaylistBitmask, mPlayerMMR, mLocalPlayerMMRStats);
+			lobby.InitializeSharedData(mFeatureServiceFacade);
+			// The team size must be set before the host is assigned, or no team has room.
+			lobby.SetTeamCount(mTeamCount);
+			lobby.MaxTeamSize = mMaxTeamSizeForPlaylist;
+			lobby.SteamSharedData.OnLocalPlayerJoin(lobby.LocalPlayerID);
+			lobby.AssignPlayerToTeam(lobby.LocalPlayerID.ID);
+			mFeatureServiceFacade.LobbyService.AutomatchPrepareLobby = lobby;
+
+			mAutomatchStateMachine = new AutomatchStateMachine(mAutomatchData);
+			mAutomatchStateMachine.OnPostStateTransition += OnStateTransition;
+			mAutomatchStateMachine.StartFSM(new PrepareInLobbyAutomatchState(lobby, mLocalPlayerMMRStats));
 		}
 
 		private void OnStateTransition(IState<AutomatchStateData> from, IState<AutomatchStateData> to)

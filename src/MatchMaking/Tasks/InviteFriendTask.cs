@@ -2,7 +2,6 @@ using Carbon.Network;
 using Carbon.Online;
 using Carbon.Online.MatchMaking;
 using Steamworks;
-using Systems.Online.Steam.MatchMaking.Filtering;
 
 namespace Systems.Online.Steam.MatchMaking.Tasks
 {

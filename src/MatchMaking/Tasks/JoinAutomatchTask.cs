@@ -6,8 +6,6 @@ using Steamworks;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Systems.Online.Common;
-using Systems.Online.Steam.MatchMaking.Filtering;
 using Systems.Online.Steam.Network;
 using Systems.Online.Steam.Profile;
 

@@ -1,4 +1,3 @@
-using Carbon.Log;
 using Carbon.Online;
 using Steamworks;
 

@@ -1,4 +1,5 @@
 using System;
+using Carbon.Online;
 using Carbon.Online.Statistics;
 using Steamworks;
 

@@ -1,3 +1,4 @@
+using Carbon.Online;
 using Carbon.Online.Statistics;
 using Steamworks;
 using System;

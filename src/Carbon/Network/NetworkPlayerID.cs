@@ -1,0 +1,55 @@
+using System;
+
+namespace Carbon.Network
+{
+    /// <summary>
+    /// Identifies a player on the network by its 64-bit platform id; compared by value, and
+    /// default(NetworkPlayerID) equals <see cref="kInvalidID"/>.
+    /// </summary>
+    public struct NetworkPlayerID : IEquatable<NetworkPlayerID>
+    {
+        /// <summary>
+        /// The id of no player (0); also the broadcast target in group messages.
+        /// </summary>
+        public static readonly NetworkPlayerID kInvalidID = new NetworkPlayerID(0);
+
+        private readonly ulong mID;
+
+        public ulong ID { get { return mID; } }
+
+        public NetworkPlayerID(ulong id)
+        {
+            mID = id;
+        }
+
+        public bool Equals(NetworkPlayerID other)
+        {
+            return mID == other.mID;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is NetworkPlayerID && Equals((NetworkPlayerID)obj);
+        }
+
+        public override int GetHashCode()
+        {
+            return mID.GetHashCode();
+        }
+
+        public override string ToString()
+        {
+            return mID.ToString();
+        }
+
+        public static bool operator ==(NetworkPlayerID a, NetworkPlayerID b)
+        {
+            return a.mID == b.mID;
+        }
+
+        public static bool operator !=(NetworkPlayerID a, NetworkPlayerID b)
+        {
+            return a.mID != b.mID;
+        }
+    }
+}
