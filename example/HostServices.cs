@@ -3,6 +3,8 @@ using System.Linq;
 
 using Carbon.Attributes;
 using Carbon.Core.Pipeline;
+using Carbon.Network;
+using Carbon.Online;
 using Carbon.Online.Inventory;
 using Carbon.Online.MatchMaking;
 using Carbon.Online.Statistics;
@@ -10,6 +12,7 @@ using Carbon.Simulation.Data;
 
 using Game.Common;
 using Game.Common.Services;
+using Game.Online;
 
 namespace Example
 {
@@ -54,6 +57,14 @@ namespace Example
     public class HostLobbyService : ILobbyService
     {
         public IAutomatchLobby AutomatchPrepareLobby { get; set; }
+
+        /// <summary>
+        /// The game's lobby over a lobby session; the host then calls CreateGroup, a member JoinGroup.
+        /// </summary>
+        public SteamLegacyLobby CreateLegacyLobby(IOnlineServices services, ILobbySession session)
+        {
+            return new SteamLegacyLobby(((ILobbyBeacon)session).HostPlayerID, ulong.Parse(session.Id), (IPlayerGroupProxy)session, services.MatchMakingHost, session, services);
+        }
     }
 
     /// <summary>

@@ -37,10 +37,14 @@ namespace Example
             Console.WriteLine($"Profile: {profileRequest.Status}, {profile?.DisplayName}, avatar {profile?.Avatar?.Width}x{profile?.Avatar?.Height}");
             Console.WriteLine($"Catalog ({catalog?.CurrencyCode}):");
             foreach (var item in catalog?.Items ?? Enumerable.Empty<IMarketItem>())
-                Console.WriteLine($"  {item.UniqueID} {item.Name} [{item.ItemType}] {item.CurrencyCost}");
+            {
+                var virtualPrices = string.Join(", ", item.VirtualPrices.Select(p => $"{p.Amount} of {p.CurrencyID}"));
+                Console.WriteLine($"  {item.UniqueID} {item.Name} [{item.ItemType}] attribute {item.AttributeID}, virtual [{virtualPrices}], real {item.RealCurrencyPrice} = {item.CurrencyCost}");
+            }
+            Console.WriteLine($"Virtual currencies: {string.Join(", ", (catalog?.VirtualCurrencies ?? Enumerable.Empty<IMarketItem>()).Select(c => c.Name))}");
             Console.WriteLine("Inventory:");
             foreach (var item in inventory?.Items ?? Enumerable.Empty<IProfileItem>())
-                Console.WriteLine($"  {item.AttributeID} x{item.Quantity}");
+                Console.WriteLine($"  {item.AttributeID} {item.CorrespondingItem?.Name ?? "(always owned)"} x{item.Quantity} [{item.Ownership}]");
 
             provider.Shutdown();
             return profileRequest.Status == RequestStatus.Success ? 0 : 1;

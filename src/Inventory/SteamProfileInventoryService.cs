@@ -98,8 +98,9 @@ namespace Systems.Online.Steam.Inventory
 
             request.StateChanged -= HandleProfileInventoryRetrieved;
 
+            // A failed refresh has no result; the last inventory is kept so later calls still work.
             var inventory = request.ResultCastAs<IProfileInventory>();
-            mProfileInventory = (SteamProfileInventory)inventory.Result;
+            mProfileInventory = (SteamProfileInventory)inventory.Result ?? mProfileInventory;
 
             IProfileInventoryUpdate updateResults;
 

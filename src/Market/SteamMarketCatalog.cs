@@ -266,7 +266,7 @@ namespace Systems.Online.Steam.Market
             currencyDecimalConverter = decimal.One;
             foreach (var culture in CultureInfo.GetCultures(CultureTypes.SpecificCultures))
             {
-                var region = new RegionInfo(culture.LCID);
+                var region = new RegionInfo(culture.Name);
                 if (region.ISOCurrencySymbol == currencyCode)
                     cultures.Add(culture);
             }

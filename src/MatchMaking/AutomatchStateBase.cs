@@ -222,7 +222,8 @@ namespace Systems.Online.Steam.MatchMaking
         {
             var commonData = CommonData;
 
-            commonData.OnMatchmakingError();
+            // A joined party passes no handler.
+            commonData.OnMatchmakingError?.Invoke();
         }
 
         /// <summary>
@@ -232,6 +233,7 @@ namespace Systems.Online.Steam.MatchMaking
         private void IsAnyOneCancelSearch()
         {
             if (AutomatchState == AutomatchState.PrepareLobby ||
+                AutomatchState == AutomatchState.AlliesPrepare ||
                 AutomatchState == AutomatchState.WaitHostAutomatchComplete ||
                 AutomatchState == AutomatchState.MigratingToLobby ||
                 AutomatchLobby == null ||

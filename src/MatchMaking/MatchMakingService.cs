@@ -105,8 +105,8 @@ namespace Systems.Online.Steam.MatchMaking
 
         /// <summary>
         /// Default filters are added ahead of the caller's own, and only the default list reaches
-        /// LobbyListTask. A lobby is listed only if it is casual, joinable, not in the Automatched
-        /// state, and, when given, on the same build and playlist.
+        /// LobbyListTask. A lobby is listed only if it is casual, joinable, not automatching (its
+        /// automatch state is Idle), and, when given, on the same build and playlist.
         /// </summary>
         public IRequest<IEnumerable<ILobbyBeacon>> ListLobbies(int build, string playlistId, IEnumerable<LobbyFilter> lobbyFilters, int pagedOffset, int pagedSize)
         {
@@ -138,7 +138,7 @@ namespace Systems.Online.Steam.MatchMaking
             {
                 FilterType = LobbyFilter.eFilterType.Numerical,
                 Key = "__sys__automatchstate",
-                NumericValue = (int)AutomatchState.Automatched
+                NumericValue = (int)AutomatchState.Idle
             });
 
             working.Add(new LobbyFilter
@@ -197,7 +197,7 @@ namespace Systems.Online.Steam.MatchMaking
             SteamGameLobby lobby = null;
             if (string.IsNullOrEmpty(lobbyId) == false)
             {
-                mActiveLobbies.TryGetValue(sessionBeacon.Id, out lobby);
+                mActiveLobbies.TryGetValue(lobbyId, out lobby);
             }
 
             return new Systems.Online.Steam.MatchMaking.Tasks.AdvertiseLobbyTask(
@@ -381,7 +381,7 @@ namespace Systems.Online.Steam.MatchMaking
 
         public bool IsInGamePlay()
         {
-            return false;
+            return mInGameplay;
         }
 
         public IRequest<ILobbySession> InvitePlayer(string steamIDLobby)

@@ -647,13 +647,13 @@ namespace Systems.Online.Steam.MatchMaking
         public bool IsTeamMemberInfoReady()
         {
             AutomatchTeamInfo automatchTeamInfo = mTeamInfo[LocalTeamID];
-            if (automatchTeamInfo.MMR == -1)
+            if (MatchType == MatchType.Ranked && automatchTeamInfo.MMR == -1)
             {
                 return false;
             }
             foreach (var member in automatchTeamInfo.Members)
             {
-                if (member.Value.MMR == -1)
+                if (MatchType == MatchType.Ranked && member.Value.MMR == -1)
                 {
                     return false;
                 }

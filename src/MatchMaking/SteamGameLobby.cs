@@ -63,6 +63,8 @@ namespace Systems.Online.Steam.MatchMaking
 
 		public int SlotsActive { get { return mMembers.Count; } }
 		public int SlotsMaximum { get { return MaxMemberCount; } }
+		// The beacon publishes its slot maximum as the member limit, so it follows every change of the limit.
+		public override int MaxMemberCount { get { return mMaxPlayers; } set { mLobbyBeacon.SlotsMaximum = value; base.MaxMemberCount = value; } }
 		public MatchType MatchType { get { return mLobbyBeacon.MatchType; } }
 		public string RankingStat { get { return mLobbyBeacon.RankingStat; } }
 		public IEnumerable<KeyValuePair<string, string>> KeyValues { get { return mLobbyBeacon.KeyValues; } }
@@ -313,7 +315,7 @@ namespace Systems.Online.Steam.MatchMaking
 				
 				mLobbyBeacon.OnLobbyDataUpdated(); // Update the underlying information in beacon
 				
-				if (previousHostID != mLobbyBeacon.HostPlayerID) // If the player group proxy host changed with this update, trigger host migration
+				if (previousHostID.IsValid() && previousHostID != mLobbyBeacon.HostPlayerID) // If the player group proxy host changed with this update, trigger host migration
 					InternalHostMigrated(pCallback.m_ulSteamIDLobby, previousHostID, mLobbyBeacon.HostPlayerID);
 			}
 			else

@@ -66,7 +66,7 @@ namespace Systems.Online.Steam.MatchMaking
         // Returns the default maximum number of members
         // that this group supports.
 
-        public int MaxMemberCount { get { return mMaxPlayers; } set { SteamMatchmaking.SetLobbyMemberLimit(mGroupID, value); mMaxPlayers = value; } }
+        public virtual int MaxMemberCount { get { return mMaxPlayers; } set { SteamMatchmaking.SetLobbyMemberLimit(mGroupID, value); mMaxPlayers = value; } }
 
         // Get the worst case latency recorded by the group.
 

@@ -60,7 +60,8 @@ namespace Systems.Online.Steam.Statistics
 
     public IRequest<EmptyResponse> UpdatePlayerLeaderboard(string leaderboardId, int score, int[] details)
     {
-      return new Tasks.UpdatePlayerLeaderboardTask(Runner, leaderboardId, score, details);
+      // Trimmed like the reads, so "steam:Europe_1V1" writes the board that it reads.
+      return new Tasks.UpdatePlayerLeaderboardTask(Runner, SanitizeLeaderboardName(leaderboardId), score, details);
     }
 
     public IRequest<IPlayerLeaderboard> GetPlayerLeaderboard(string leaderboardId, int startPosition, int entryCount, bool friendsOnly)

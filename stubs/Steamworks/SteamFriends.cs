@@ -24,17 +24,22 @@ namespace Steamworks
 		}
 
 		/// <summary>
-		/// True when the calling user's client has not cached the persona yet: PersonaStateChange_t follows.
+		/// True while the calling user's client has not cached the persona yet: it arrives in a
+		/// later RunCallbacks with one PersonaStateChange_t, however often it was requested.
 		/// </summary>
 		public static bool RequestUserInformation(CSteamID id, bool requireNameOnly)
 		{
 			lock (SteamStandIn.Sync)
 			{
 				var viewer = SteamStandIn.FindUser(SteamStandIn.CurrentUser);
-				if (SteamStandIn.FindUser(id) == null || !viewer.CachedPersonas.Add(id.m_SteamID))
+				if (SteamStandIn.FindUser(id) == null || viewer.CachedPersonas.Contains(id.m_SteamID))
 					return false;
 
-				SteamStandIn.Post(viewer.Id, new PersonaStateChange_t { m_ulSteamID = id.m_SteamID });
+				SteamStandIn.AtNextRunCallbacks(viewer.Id, () =>
+				{
+					if (viewer.CachedPersonas.Add(id.m_SteamID))
+						SteamStandIn.Post(viewer.Id, new PersonaStateChange_t { m_ulSteamID = id.m_SteamID });
+				});
 				return true;
 			}
 		}

@@ -58,6 +58,11 @@ namespace Steamworks
 				SteamStandIn.PostResult(user, call, new LobbyEnter_t { m_ulSteamIDLobby = lobbyId.m_SteamID, m_EChatRoomEnterResponse = (uint)response });
 				if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)
 					SteamStandIn.Post(user, SteamStandIn.DataUpdate(lobby, lobby.Id));
+				// The joiner also gets the data the members already hold, one update per member.
+				if (response == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)
+					foreach (var member in lobby.Members)
+						if (member != user && lobby.MemberData.ContainsKey(member.m_SteamID))
+							SteamStandIn.Post(user, SteamStandIn.DataUpdate(lobby, member));
 
 				return call;
 			}

@@ -386,6 +386,13 @@ namespace Steamworks
 				StatNames.Add(name);
 		}
 
+		/// <summary>Sets a user's value of a stat on the servers.</summary>
+		public static void SetUserStat(CSteamID user, string name, int value)
+		{
+			lock (Sync)
+				PlayerOf(user).Stats[name] = value;
+		}
+
 		/// <summary>Adds an achievement that exists.</summary>
 		public static void AddAchievement(string name)
 		{
@@ -482,11 +489,19 @@ namespace Steamworks
 				ItemDefinitionsFail = fail;
 		}
 
-		/// <summary>Adds items of a definition to a user's inventory (on the one stack of that definition).</summary>
-		public static void GiveItem(CSteamID user, int def, int quantity)
+		/// <summary>
+		/// Adds items of a definition to a user's inventory: on the one stack of that definition, or
+		/// on a stack of their own, as Steam keeps a definition that is not set to auto-stack.
+		/// </summary>
+		public static void GiveItem(CSteamID user, int def, int quantity, bool ownStack = false)
 		{
 			lock (Sync)
-				Grant(user, def, quantity);
+			{
+				if (ownStack)
+					PlayerOf(user).Items.Add(new InventoryItem { Id = ++mLastItemInstance, Def = def, Quantity = quantity });
+				else
+					Grant(user, def, quantity);
+			}
 		}
 
 		/// <summary>The last checkout order a user started with StartPurchase (0 if none).</summary>
@@ -525,16 +540,17 @@ namespace Steamworks
 		}
 
 		/// <summary>
-		/// Adds a public workshop item of the app in force and returns its ID; key-value tags may be null.
+		/// Adds a public workshop item of the app in force (or of another app) and returns its ID;
+		/// key-value tags may be null.
 		/// </summary>
-		public static ulong AddWorkshopItem(CSteamID owner, string title, string contentFolder, IDictionary<string, string> tags = null)
+		public static ulong AddWorkshopItem(CSteamID owner, string title, string contentFolder, IDictionary<string, string> tags = null, uint app = 0)
 		{
 			lock (Sync)
 			{
 				var item = new WorkshopItem
 				{
 					Id = ++mLastPublishedFileId,
-					App = new AppId_t(AppId),
+					App = new AppId_t(app == 0 ? AppId : app),
 					Owner = owner,
 					Title = title,
 					Content = contentFolder,

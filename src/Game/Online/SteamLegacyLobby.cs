@@ -94,9 +94,12 @@ namespace Game.Online
         #endregion
 
 		#region SteamLegacy Lobby
-		public SteamLegacyLobby(NetworkPlayerID hostPlayerID, ulong groupID, IPlayerGroupProxy PlayerGroupProxy)
+		public SteamLegacyLobby(NetworkPlayerID hostPlayerID, ulong groupID, IPlayerGroupProxy PlayerGroupProxy, IMatchMakingHostService matchMaking, ILobbySession lobbySession, IOnlineServices onlineService)
 			: base(PlayerGroupProxy)
 		{
+			mMatchMaking = matchMaking;
+			mLobbySession = lobbySession;
+			mOnlineService = onlineService;
 
 			this.HostPlayerID = hostPlayerID;
 			this.GroupID = groupID;
@@ -243,11 +246,12 @@ namespace Game.Online
 		{
 			if (IsPlayerInGroup(playerID) == true)
 			{
-				// When the local player leaves, only a disconnect event is posted; the member list
-				// is left unchanged.
+				// When the local player leaves, only a disconnect event is posted, once (Update
+				// then skips its own); the member list is left unchanged.
 				if (playerID.IsLocalPlayer())
 				{
 					PostNetworkEvent(new GroupDisconnectEvent(), NetworkEventType.Internal);
+					this.DisconnectionDetected = true;
 				}
 				else
 				{

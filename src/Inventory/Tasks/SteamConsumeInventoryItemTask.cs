@@ -48,6 +48,9 @@ namespace Systems.Online.Steam.Inventory.Tasks
           {
             if (mTaskError != null)
             {
+              // A timeout leaves no update, so the failure is reported here; the refresh then
+              // raises OnProfileInventoryChanged rather than OnProfileInventoryRetrieved.
+              mTaskResult ??= new ProfileInventoryUpdate(InventoryRequestStatus.PurchaseFailed, mProfileItem.CorrespondingItem?.UniqueID ?? default, mProfileItem.AttributeID, InventoryUpdateType.Consume, 0);
               Status = RequestStatus.Failed;
             }
             else
@@ -81,7 +84,7 @@ namespace Systems.Online.Steam.Inventory.Tasks
       {
         OnError(steamResult);
 
-        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.PurchaseFailed, mProfileItem.CorrespondingItem.UniqueID, mProfileItem.AttributeID, InventoryUpdateType.Consume, 0);
+        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.PurchaseFailed, mProfileItem.CorrespondingItem?.UniqueID ?? default, mProfileItem.AttributeID, InventoryUpdateType.Consume, 0);
         return;
       }
 

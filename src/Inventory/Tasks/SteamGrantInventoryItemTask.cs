@@ -50,6 +50,9 @@ namespace Systems.Online.Steam.Inventory.Tasks
           {
             if (mTaskError != null)
             {
+              // A timeout leaves no update, so the failure is reported here; the refresh then
+              // raises OnProfileInventoryChanged rather than OnProfileInventoryRetrieved.
+              mTaskResult ??= new ProfileInventoryUpdate(InventoryRequestStatus.GrantFailed, mMarketItem.UniqueID, mMarketItem.AttributeID, InventoryUpdateType.Grant, 0);
               Status = RequestStatus.Failed;
             }
             else
@@ -84,7 +87,7 @@ namespace Systems.Online.Steam.Inventory.Tasks
         OnError(steamResult);
 
         // On failure the update reports a change of zero, so callers apply no inventory change.
-        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.PurchaseFailed, mMarketItem.UniqueID, mMarketItem.AttributeID, InventoryUpdateType.Grant, 0);
+        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.GrantFailed, mMarketItem.UniqueID, mMarketItem.AttributeID, InventoryUpdateType.Grant, 0);
         return;
       }
 

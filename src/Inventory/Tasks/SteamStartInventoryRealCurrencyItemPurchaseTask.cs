@@ -67,6 +67,9 @@ namespace Systems.Online.Steam.Inventory.Tasks
           }
         case eSteamState.Complete:
           {
+            // Disposed so later inventory results no longer reach this finished task.
+            mConfirmPurchaseCallback?.Dispose();
+            mStartPurchaseCallResult?.Dispose();
             break;
           }
       }
@@ -89,7 +92,7 @@ namespace Systems.Online.Steam.Inventory.Tasks
       {
         OnError(callback.m_result);
 
-        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.GrantFailed, mMarketItem.UniqueID, mMarketItem.AttributeID, InventoryUpdateType.Purchase, 0);
+        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.PurchaseFailed, mMarketItem.UniqueID, mMarketItem.AttributeID, InventoryUpdateType.Purchase, 0);
         return;
       }
 
@@ -108,7 +111,7 @@ namespace Systems.Online.Steam.Inventory.Tasks
       {
         OnError(callback.m_result);
 
-        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.GrantFailed, mMarketItem.UniqueID, mMarketItem.AttributeID, InventoryUpdateType.Purchase, 0);
+        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.PurchaseFailed, mMarketItem.UniqueID, mMarketItem.AttributeID, InventoryUpdateType.Purchase, 0);
         return;
       }
 

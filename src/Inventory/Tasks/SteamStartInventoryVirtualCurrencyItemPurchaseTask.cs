@@ -51,10 +51,10 @@ namespace Systems.Online.Steam.Inventory.Tasks
 
             for (int i = 0; i < mMarketItem.VirtualPrices.Count; ++i)
             {
-              // The matching currency must already be in the loaded profile inventory; its
-              // instance ID is what gets consumed.
+              // The matching currency's instance in the loaded profile inventory is what gets
+              // consumed; a currency not owned is sent as instance 0, which Steam refuses.
               var virtualProfileItem = mProfileInventory.FindItem(new MarketCatalogItemID(mMarketItem.VirtualPrices[i].CurrencyID));
-              currenciesToConsume[i].m_SteamItemInstanceID = virtualProfileItem.InstanceID;
+              currenciesToConsume[i].m_SteamItemInstanceID = virtualProfileItem?.InstanceID ?? 0;
               currenciesToConsumeQuantity[i] = mMarketItem.VirtualPrices[i].Amount;
             }
 

@@ -105,6 +105,8 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
 							mMaxTeamSizeForPlaylist = gmsAttribute.TeamSize;
 						}
 
+						// Every mode's rules set how long a player waits in another lobby.
+						rankedRulesExpansionRules = gmsAttribute.RankingInfo?.ExpansionRules;
 						if (mAutoMatchConfig.MatchType == MatchType.Ranked)
 						{
 							MatchMakingRankingInfoAttribute rankingInfo = gmsAttribute.RankingInfo;

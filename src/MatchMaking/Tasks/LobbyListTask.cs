@@ -156,9 +156,9 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
                 mLobbyDetails.Add(tmpLobbyPtr);
             }
 
-            // The task finishes only when every pending lobby has reported. A lobby that never
-            // reports leaves it pending.
-            if (mPendingLobbyData.Count < 1)
+            // The task finishes only when every pending lobby has reported, and not before the
+            // list itself has arrived. A lobby that never reports leaves it pending.
+            if (mLobbyDetails != null && mPendingLobbyData.Count < 1)
             {
                 Result = mLobbyDetails;
 

@@ -135,8 +135,10 @@ namespace Systems.Online.Steam.Statistics.Tasks
 				}
 
 				// For around-user requests mOffset and mMaxEntries are read by the platform as a
-				// range relative to the player, not absolute ranks.
-				SteamAPICall_t hSteamAPICall = SteamUserStats.DownloadLeaderboardEntries(mLeaderboardHandle, eDataReq, mOffset, mMaxEntries);
+				// range relative to the player, not absolute ranks; a global page ends
+				// mMaxEntries - 1 ranks after its start.
+				int rangeEnd = eDataReq == ELeaderboardDataRequest.k_ELeaderboardDataRequestGlobal ? mOffset + mMaxEntries - 1 : mMaxEntries;
+				SteamAPICall_t hSteamAPICall = SteamUserStats.DownloadLeaderboardEntries(mLeaderboardHandle, eDataReq, mOffset, rangeEnd);
 				mLeaderboardScoresHandler.Set(hSteamAPICall);
 			}
 		}

@@ -16,8 +16,6 @@ namespace Systems.Online.Steam.Statistics.Tasks
 
 		readonly IEnumerable<StatisticAttribute> mStatisticAttributes;
 
-		CallResult<UserStatsReceived_t> mGetPlayerStatsHandler = default;
-
 		Callback<UserStatsReceived_t> mUserStatsReceived = default;
 
 		readonly Action<SteamPlayerStatistics> mOnStatsRetrieved = default;
@@ -85,10 +83,10 @@ namespace Systems.Online.Steam.Statistics.Tasks
 
 				case eSteamState.Complete:
 					{
-						if (mGetPlayerStatsHandler != null)
+						if (mUserStatsReceived != null)
 						{
-							mGetPlayerStatsHandler.Dispose();
-							mGetPlayerStatsHandler = null;
+							mUserStatsReceived.Dispose();
+							mUserStatsReceived = null;
 						}
 					}
 					break;

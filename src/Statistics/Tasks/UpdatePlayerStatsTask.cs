@@ -178,8 +178,9 @@ namespace Systems.Online.Steam.Statistics.Tasks
 
 				if(pCallback.m_bLeaderboardFound != 0)
 				{
-					// The upload result is not tracked; the next find starts at once.
-					SteamUserStats.UploadLeaderboardScore(pCallback.m_hSteamLeaderboard, ELeaderboardUploadScoreMethod.k_ELeaderboardUploadScoreMethodNone, leaderboard.Value, null, 0);
+					// The upload result is not tracked; the next find starts at once. ForceUpdate, as
+					// in UpdatePlayerLeaderboardTask, puts the summed value on the board.
+					SteamUserStats.UploadLeaderboardScore(pCallback.m_hSteamLeaderboard, ELeaderboardUploadScoreMethod.k_ELeaderboardUploadScoreMethodForceUpdate, leaderboard.Value, null, 0);
 				}
 
 				if(mLeaderboardUpdateQueue.Count > 0)

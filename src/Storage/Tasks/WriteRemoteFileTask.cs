@@ -94,6 +94,14 @@ namespace Systems.Online.Steam.Storage.Tasks
 				return;
 			}
 
+			// A write that Steam refused (e.g. over quota) is an error too.
+			if(callback.m_eResult != EResult.k_EResultOK)
+			{
+				mTaskError = new SteamError { Reason = ErrorReason.PlatformErr, Message = string.Format("Unable to write file {0}: {1}", mFileName, callback.m_eResult) };
+				SteamState = eSteamState.ResultError;
+				return;
+			}
+
 			mTaskResult = mFileName;
 			SteamState = eSteamState.ResultSuccess;
 		}

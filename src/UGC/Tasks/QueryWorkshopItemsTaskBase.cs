@@ -105,8 +105,8 @@ namespace Systems.Online.Steam.UGC.Tasks
 						bChanged = true;
 						ulong steamId = mReceivedUserInfo.Dequeue();
 						// Removing an id that was never pending does nothing; any persona change
-						// clears a match.
-						mPendingUserInfo.Remove(steamId);
+						// clears every item's entry for that author.
+						mPendingUserInfo.RemoveAll(id => id == steamId);
 					}
 				}
 

@@ -35,6 +35,11 @@ namespace Carbon.Online.MatchMaking
         AutomatchTeamInfo[] TeamInfo { get; }
         int LocalTeamID { get; }
 
+        /// <summary>
+        /// The party's shared data (an ISharedAutomatchData): search mode, loadouts, ready flags.
+        /// </summary>
+        object SharedLobbyData { get; }
+
         void Leave();
     }
 

@@ -18,7 +18,6 @@ namespace Carbon.Online.MatchMaking
         WaitingToFillOpponents,
         MigratingState,
         WaitingForSearchComplete,
-        SearchComplete,
         MatchFound,
         Canceling,
         Automatched,
@@ -33,7 +32,9 @@ namespace Carbon.Online.MatchMaking
         WaitHostAutomatchComplete = WaitingForSearchComplete,
         Starting_Game = MatchFound,
         AllInLobby = MatchFound,
-        Cancel = Canceling
+        SearchComplete = MatchFound,
+        // The game lobby carries MatchFound from the automatch lobby; members end on it.
+        Cancel = MatchFound
     }
 
     /// <summary>

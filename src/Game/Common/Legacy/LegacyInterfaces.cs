@@ -29,6 +29,10 @@ namespace Game.Common.Legacy
     /// </summary>
     public interface ISharedAutomatchData
     {
+        /// <summary>
+        /// The GameModeSearchID the party searches; only the host sets it, before it is ready.
+        /// </summary>
+        string SearchMode { get; set; }
         bool IsAllPlayerReady();
         void SetLocalPlayerReady(bool isReady);
         void OnLocalPlayerJoin(NetworkPlayerID playerID);
