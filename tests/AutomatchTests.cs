@@ -74,7 +74,7 @@ namespace Tests
         {
             public readonly Player Player;
             public readonly CSteamID User;
-            public readonly List<AutomatchState> States = new List<AutomatchState>();
+            public readonly List<State> States = new List<State>();
             public IRequest<ILobbySession> Request;
             public bool Chained = true;
             public CSteamID Party;
@@ -86,7 +86,7 @@ namespace Tests
                 Player.Do(h => h.Provider.MatchMaking.OnAutmatchStateMachineUpdated += (from, to) =>
                 {
                     // Each event names the state that the previous one entered.
-                    Chained &= from == (States.Count == 0 ? AutomatchState.NotSet : States.Last());
+                    Chained &= from == (States.Count == 0 ? State.NotSet : States.Last());
                     States.Add(to);
                 });
             }
@@ -162,7 +162,7 @@ namespace Tests
             {
                 a.Start(mode, type);
                 // The second search starts once the first waits for opponents.
-                Assert.True(a.Player.WaitUntil(h => a.States.Contains(AutomatchState.WaitingForOpponents), 10));
+                Assert.True(a.Player.WaitUntil(h => a.States.Contains(State.WaitingForOpponents), 10));
                 b.Start(mode, type);
                 bool done = a.Player.WaitUntil(h => a.Request.IsComplete(), 40) & b.Player.WaitUntil(h => b.Request.IsComplete(), 10);
                 Log("A", a);
@@ -207,7 +207,7 @@ namespace Tests
 
                 // Carol waits for allies before Dora searches, so Dora finds her.
                 c.Start("Casual2V2", MatchType.Casual);
-                Assert.True(c.Player.WaitUntil(h => c.States.Contains(AutomatchState.WaitingForAllies), 10));
+                Assert.True(c.Player.WaitUntil(h => c.States.Contains(State.WaitingForAllies), 10));
                 d.Start("Casual2V2", MatchType.Casual);
                 var all = new[] { a, b, c, d };
                 bool done = all.All(s => s.Player.WaitUntil(h => s.Request.IsComplete(), 60));
@@ -215,7 +215,7 @@ namespace Tests
                     Log("ABCD".Substring(i, 1), all[i]);
                 Assert.True(done);
                 // One event per change: the party member enters AlliesPrepare once.
-                Assert.Single(b.States, AutomatchState.AlliesPrepare);
+                Assert.Single(b.States, State.AlliesPrepare);
                 AssertOneGame(a, b, c, d);
                 var teams = a.Player.Do(h => a.Request.Result.Members.ToDictionary(m => m.Id, m => m.TeamID));
                 Assert.Equal(teams[TestWorld.Ada.m_SteamID.ToString()], teams[TestWorld.Grace.m_SteamID.ToString()]);
@@ -237,7 +237,7 @@ namespace Tests
                 Assert.True(a.Player.WaitUntil(h => a.Request.IsComplete(), 5));
                 Assert.Equal(RequestStatus.Failed, a.Request.Status);
                 Assert.Equal((int)EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist, a.Request.Error.ErrorCode);
-                Assert.Equal(new[] { AutomatchState.NotSearching }, a.States);
+                Assert.Equal(new[] { State.NotSearching }, a.States);
             }
         }
 
@@ -265,11 +265,11 @@ namespace Tests
             using (var b = new Searcher(TestWorld.Grace))
             {
                 a.Start("Ranked1V1", MatchType.Ranked);
-                Assert.True(a.Player.WaitUntil(h => a.States.Contains(AutomatchState.WaitingForOpponents), 10));
                 b.Start("Ranked1V1", MatchType.Ranked);
+                Assert.True(a.Player.WaitUntil(h => a.States.Contains(State.Transition), 5));
                 Assert.True(a.Player.Do(h => a.Request.Terminate()));
                 // Terminate marks the request Cancelled at once; the task then winds down.
-                Assert.True(a.Player.WaitUntil(h => a.States.Last() == AutomatchState.NotSearching, 5));
+                Assert.True(a.Player.WaitUntil(h => a.States.Last() == State.NotSearching, 5));
                 Log("A", a);
                 Assert.Equal(RequestStatus.Failure, a.Request.Status);
                 Assert.Equal(ErrorReason.Cancelled, a.Request.Error.Reason);
@@ -277,10 +277,10 @@ namespace Tests
                 Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(a.Party));
 
                 // B searches on: it finds no one and waits for opponents.
-                Assert.True(b.Player.WaitUntil(h => b.States.Contains(AutomatchState.WaitingForOpponents), 10));
+                Assert.True(b.Player.WaitUntil(h => b.States.Contains(State.WaitingForOpponents), 10));
                 Log("B", b);
                 Assert.Equal(RequestStatus.Executing, b.Request.Status);
-                Assert.DoesNotContain(AutomatchState.NotSearching, b.States);
+                Assert.DoesNotContain(State.NotSearching, b.States);
             }
         }
 
@@ -305,7 +305,7 @@ namespace Tests
                     Assert.Equal(new[] { TestWorld.Ada.m_SteamID.ToString() }, lobby.TeamInfo[0].Members.Keys);
                 });
                 a.Ready();
-                Assert.True(a.Player.WaitUntil(h => a.States.Contains(AutomatchState.Transition), 5));
+                Assert.True(a.Player.WaitUntil(h => a.States.Contains(State.Transition), 5));
                 a.Player.Do(h =>
                 {
                     Assert.True(Searcher.Shared(h).IsAllPlayerReady());
