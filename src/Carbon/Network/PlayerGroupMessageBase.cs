@@ -1,27 +1,13 @@
-using Carbon.Core.IO.Streams;
-
 namespace Carbon.Network
 {
     /// <summary>
-    /// Base of the messages sent inside a player group; the body starts with the group id.
+    /// Base of the messages sent inside a player group.
     /// </summary>
-    public abstract class PlayerGroupMessageBase : Message
+    public abstract class PlayerGroupMessageBase : GroupMessageBase
     {
-        public ulong DestinationGroupID { get; private set; }
-
         protected PlayerGroupMessageBase(ulong destinationGroupID)
+            : base(destinationGroupID)
         {
-            DestinationGroupID = destinationGroupID;
-        }
-
-        public override void Write(BinaryStreamWriter writer)
-        {
-            writer.WriteUInt64(DestinationGroupID);
-        }
-
-        public override void Read(BinaryStreamReader reader)
-        {
-            DestinationGroupID = reader.ReadUInt64();
         }
     }
 }
