@@ -25,28 +25,6 @@ namespace Tests
     public class GroupNetworkTests
     {
         /// <summary>
-        /// The settings of a lobby to create, or the id of one to join.
-        /// </summary>
-        private sealed class Beacon : ILobbyBeacon
-        {
-            public string Id { get; set; }
-            public string Name => "Group";
-            public int Build => 1;
-            public string Playlist => "";
-            public LobbyJoinableState JoinState => LobbyJoinableState.Open;
-            public AutomatchState AutomatchState => AutomatchState.Idle;
-            public int SlotsActive => 0;
-            public int SlotsMaximum => 4;
-            public MatchType MatchType => default(MatchType);
-            public string RankingStat => "";
-            public IEnumerable<KeyValuePair<string, string>> KeyValues => null;
-            public Suid SelectedMapID => Suid.Empty;
-            public NetworkPlayerID HostPlayerID => NetworkPlayerID.kInvalidID;
-            public string HostPlayerName => "";
-            public bool IsHost => false;
-        }
-
-        /// <summary>
         /// One player's lobby session, its group proxy and what the proxy reported.
         /// </summary>
         private sealed class Seen
@@ -102,7 +80,7 @@ namespace Tests
             return request.Result;
         }
 
-        private static ILobbySession CreateLobby(Host h) => Lobby(h, h.Provider.MatchMakingHost.CreateLobby(new Beacon()));
+        private static ILobbySession CreateLobby(Host h) => Lobby(h, h.Provider.MatchMakingHost.CreateLobby(new Beacon { Name = "Group", Build = 1, Playlist = "", RankingStat = "", HostPlayerName = "" }));
 
         private static ILobbySession JoinLobby(Host h, string id) => Lobby(h, h.Provider.MatchMaking.JoinLobby(new Beacon { Id = id }));
 

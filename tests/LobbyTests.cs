@@ -20,28 +20,6 @@ namespace Tests
     /// </summary>
     public class LobbyTests
     {
-        /// <summary>
-        /// The lobby settings a game hands to CreateLobby, AdvertiseLobby and UpdateLobby.
-        /// </summary>
-        sealed class Beacon : ILobbyBeacon
-        {
-            public string Id { get; set; }
-            public string Name { get; set; }
-            public int Build { get; set; } = 7;
-            public string Playlist { get; set; } = "duel";
-            public LobbyJoinableState JoinState { get; set; }
-            public AutomatchState AutomatchState { get; set; }
-            public int SlotsActive { get; set; }
-            public int SlotsMaximum { get; set; } = 4;
-            public MatchType MatchType { get; set; }
-            public string RankingStat { get; set; }
-            public IEnumerable<KeyValuePair<string, string>> KeyValues { get; set; }
-            public Suid SelectedMapID { get; set; }
-            public NetworkPlayerID HostPlayerID { get; set; }
-            public string HostPlayerName { get; set; }
-            public bool IsHost { get; set; }
-        }
-
         static R Run<R>(Player p, Func<Host, R> start) where R : IRequest
         {
             var request = p.Do(h => { var r = start(h); r.Execute(); return r; });
