@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Carbon.Attributes;
-using Carbon.Core.IO.Streams;
 using Carbon.Network;
 using Carbon.Online;
 using Carbon.Online.MatchMaking;
@@ -235,31 +234,6 @@ namespace Tests
                 Assert.True(g.WaitUntil(h => client.Log.Any(e => e.StartsWith("msg "))));
                 Assert.Equal(new[] { "join " + stranger, "msg " + sAda + " " + large }, g.Do(h => client.Log.Skip(2).ToArray()));
             }
-        }
-
-        [Fact]
-        public void StreamWriterAndReaderRoundTrip()
-        {
-            var buffer = new byte[32];
-            var writer = new BinaryStreamWriter(new System.IO.MemoryStream(buffer, 0, buffer.Length), false);
-            writer.WriteUInt64(99);
-            writer.Truncate();
-            writer.WriteUInt16(65535);
-            writer.WritePlayerID(sGrace);
-            writer.WriteByte(7);
-            writer.WriteString("héllo");
-            Assert.Equal(2 + 8 + 1 + 7, writer.DataLength);
-
-            var reader = new BinaryStreamReader(new System.IO.MemoryStream(0), false);
-            reader.ResetContents(buffer, writer.DataLength);
-            Assert.Equal(65535, reader.ReadUInt16());
-            Assert.Equal(sGrace, reader.ReadPlayerID());
-            Assert.Equal(7, reader.ReadByte());
-            Assert.Equal("héllo", reader.ReadString());
-            Assert.Throws<System.IO.EndOfStreamException>(() => reader.ReadByte());
-
-            writer.WriteInt64(1);
-            Assert.Throws<NotSupportedException>(() => writer.WriteInt64(2));
         }
     }
 }

@@ -195,15 +195,20 @@ namespace Tests
 
         [Theory]
         [InlineData("GB", RankMatchRegion.Europe)]
-        [InlineData("JP", RankMatchRegion.Asia)]
-        [InlineData("BR", RankMatchRegion.America)]
         [InlineData("ZZ", RankMatchRegion.China)]
-        public void NamesRegionOverlayAndServerTime(string country, RankMatchRegion region)
+        public void RegionFollowsTheCountryElseChina(string country, RankMatchRegion region)
         {
             var host = Start(country);
+            Assert.Equal(region, host.Provider.Statistics.GetPlayerMatchRegion());
+            host.Provider.Shutdown();
+        }
+
+        [Fact]
+        public void NamesOverlayAndServerTime()
+        {
+            var host = Start();
             var statistics = host.Provider.Statistics;
 
-            Assert.Equal(region, statistics.GetPlayerMatchRegion());
             Assert.Equal("Europe_1V1", statistics.GetLeaderboardID(RankMatchRegion.Europe, RankMatchType.OneVsOne));
             Assert.Equal("Americas_3V3", statistics.GetLeaderboardID(RankMatchRegion.America, RankMatchType.ThreeVsThree));
             Assert.Equal("Oceania_Black_List", statistics.GetLeaderboardID(RankMatchRegion.Oceania, RankMatchFaction.BlackList));

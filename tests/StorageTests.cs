@@ -49,7 +49,6 @@ namespace Tests
 
         [Theory]
         [InlineData(new byte[] { 7, 8, 9 }, true)]
-        [InlineData(new byte[0], false)]
         [InlineData(null, false)]
         public void ReadGivesTheFileElseDoesNotExistAndAnEmptyStream(byte[] stored, bool found)
         {

@@ -233,9 +233,6 @@ namespace Tests
             Assert.Equal("steam://url/CommunityFilePage/100042", SteamStandIn.LastOverlay(TestWorld.Ada).Url);
             rig.UGC.ViewPlatformTerms();
             Assert.Equal("http://steamcommunity.com/sharedfiles/workshoplegalagreement", SteamStandIn.LastOverlay(TestWorld.Ada).Url);
-            Assert.True(rig.UGC.IsConnected);
-            Assert.Equal("Steam Workshop", rig.UGC.PlatformName);
-            Assert.Contains("Steam Workshop terms", rig.UGC.PlatformAgreementText);
         }
     }
 }

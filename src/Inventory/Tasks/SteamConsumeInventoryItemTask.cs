@@ -48,9 +48,6 @@ namespace Systems.Online.Steam.Inventory.Tasks
           {
             if (mTaskError != null)
             {
-              // A timeout leaves no update, so the failure is reported here; the refresh then
-              // raises OnProfileInventoryChanged rather than OnProfileInventoryRetrieved.
-              mTaskResult ??= new ProfileInventoryUpdate(InventoryRequestStatus.PurchaseFailed, mProfileItem.CorrespondingItem?.UniqueID ?? default, mProfileItem.AttributeID, InventoryUpdateType.Consume, 0);
               Status = RequestStatus.Failed;
             }
             else
@@ -84,7 +81,7 @@ namespace Systems.Online.Steam.Inventory.Tasks
       {
         OnError(steamResult);
 
-        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.PurchaseFailed, mProfileItem.CorrespondingItem?.UniqueID ?? default, mProfileItem.AttributeID, InventoryUpdateType.Consume, 0);
+        mTaskResult = new ProfileInventoryUpdate(InventoryRequestStatus.PurchaseFailed, mProfileItem.CorrespondingItem.UniqueID, mProfileItem.AttributeID, InventoryUpdateType.Consume, 0);
         return;
       }
 

@@ -50,9 +50,6 @@ namespace Systems.Online.Steam.Inventory.Tasks
           {
             if (mTaskError != null)
             {
-              // A timeout leaves no update, so the failure is reported here; the refresh then
-              // raises OnProfileInventoryChanged rather than OnProfileInventoryRetrieved.
-              mTaskResult ??= new ProfileInventoryUpdate(InventoryRequestStatus.GrantFailed, mMarketItem.UniqueID, mMarketItem.AttributeID, InventoryUpdateType.Grant, 0);
               Status = RequestStatus.Failed;
             }
             else
