@@ -5,7 +5,7 @@ namespace Steamworks
 	/// <summary>
 	/// A Steam ID (user or lobby); ToString gives the decimal ID.
 	/// </summary>
-	public struct CSteamID
+	public record struct CSteamID
 	{
 		public static readonly CSteamID Nil = new CSteamID();
 
@@ -20,26 +20,6 @@ namespace Steamworks
 		public AccountID_t GetAccountID()
 		{
 			return new AccountID_t((uint)m_SteamID);
-		}
-
-		public static bool operator ==(CSteamID a, CSteamID b)
-		{
-			return a.m_SteamID == b.m_SteamID;
-		}
-
-		public static bool operator !=(CSteamID a, CSteamID b)
-		{
-			return a.m_SteamID != b.m_SteamID;
-		}
-
-		public override bool Equals(object other)
-		{
-			return other is CSteamID && ((CSteamID)other).m_SteamID == m_SteamID;
-		}
-
-		public override int GetHashCode()
-		{
-			return m_SteamID.GetHashCode();
 		}
 
 		public override string ToString()
@@ -64,7 +44,7 @@ namespace Steamworks
 	/// <summary>
 	/// A Steam app ID.
 	/// </summary>
-	public struct AppId_t
+	public record struct AppId_t
 	{
 		public uint m_AppId;
 
@@ -72,32 +52,12 @@ namespace Steamworks
 		{
 			m_AppId = value;
 		}
-
-		public static bool operator ==(AppId_t a, AppId_t b)
-		{
-			return a.m_AppId == b.m_AppId;
-		}
-
-		public static bool operator !=(AppId_t a, AppId_t b)
-		{
-			return a.m_AppId != b.m_AppId;
-		}
-
-		public override bool Equals(object other)
-		{
-			return other is AppId_t && ((AppId_t)other).m_AppId == m_AppId;
-		}
-
-		public override int GetHashCode()
-		{
-			return m_AppId.GetHashCode();
-		}
 	}
 
 	/// <summary>
 	/// The handle of an asynchronous call, answered by a call result.
 	/// </summary>
-	public struct SteamAPICall_t
+	public record struct SteamAPICall_t
 	{
 		public static readonly SteamAPICall_t Invalid = new SteamAPICall_t();
 
@@ -106,26 +66,6 @@ namespace Steamworks
 		public SteamAPICall_t(ulong value)
 		{
 			m_SteamAPICall = value;
-		}
-
-		public static bool operator ==(SteamAPICall_t a, SteamAPICall_t b)
-		{
-			return a.m_SteamAPICall == b.m_SteamAPICall;
-		}
-
-		public static bool operator !=(SteamAPICall_t a, SteamAPICall_t b)
-		{
-			return a.m_SteamAPICall != b.m_SteamAPICall;
-		}
-
-		public override bool Equals(object other)
-		{
-			return other is SteamAPICall_t && ((SteamAPICall_t)other).m_SteamAPICall == m_SteamAPICall;
-		}
-
-		public override int GetHashCode()
-		{
-			return m_SteamAPICall.GetHashCode();
 		}
 	}
 

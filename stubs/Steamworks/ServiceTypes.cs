@@ -3,33 +3,13 @@
 namespace Steamworks
 {
 	/// <summary>A workshop item's ID.</summary>
-	public struct PublishedFileId_t
+	public record struct PublishedFileId_t
 	{
 		public ulong m_PublishedFileId;
 
 		public PublishedFileId_t(ulong value)
 		{
 			m_PublishedFileId = value;
-		}
-
-		public static bool operator ==(PublishedFileId_t a, PublishedFileId_t b)
-		{
-			return a.m_PublishedFileId == b.m_PublishedFileId;
-		}
-
-		public static bool operator !=(PublishedFileId_t a, PublishedFileId_t b)
-		{
-			return !(a == b);
-		}
-
-		public override bool Equals(object other)
-		{
-			return other is PublishedFileId_t && this == (PublishedFileId_t)other;
-		}
-
-		public override int GetHashCode()
-		{
-			return m_PublishedFileId.GetHashCode();
 		}
 	}
 
@@ -40,31 +20,11 @@ namespace Steamworks
 	}
 
 	/// <summary>A workshop query made with one of the SteamUGC.CreateQuery* calls.</summary>
-	public struct UGCQueryHandle_t
+	public record struct UGCQueryHandle_t
 	{
 		public static readonly UGCQueryHandle_t Invalid = new UGCQueryHandle_t { m_UGCQueryHandle = ulong.MaxValue };
 
 		public ulong m_UGCQueryHandle;
-
-		public static bool operator ==(UGCQueryHandle_t a, UGCQueryHandle_t b)
-		{
-			return a.m_UGCQueryHandle == b.m_UGCQueryHandle;
-		}
-
-		public static bool operator !=(UGCQueryHandle_t a, UGCQueryHandle_t b)
-		{
-			return !(a == b);
-		}
-
-		public override bool Equals(object other)
-		{
-			return other is UGCQueryHandle_t && this == (UGCQueryHandle_t)other;
-		}
-
-		public override int GetHashCode()
-		{
-			return m_UGCQueryHandle.GetHashCode();
-		}
 	}
 
 	/// <summary>A workshop item update started by SteamUGC.StartItemUpdate.</summary>

@@ -1,12 +1,10 @@
-using System;
-
 namespace Carbon.Network
 {
     /// <summary>
     /// Identifies a player on the network by its 64-bit platform id; compared by value, and
     /// default(NetworkPlayerID) equals <see cref="kInvalidID"/>.
     /// </summary>
-    public struct NetworkPlayerID : IEquatable<NetworkPlayerID>
+    public record struct NetworkPlayerID
     {
         /// <summary>
         /// The id of no player (0); also the broadcast target in group messages.
@@ -22,34 +20,9 @@ namespace Carbon.Network
             mID = id;
         }
 
-        public bool Equals(NetworkPlayerID other)
-        {
-            return mID == other.mID;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is NetworkPlayerID && Equals((NetworkPlayerID)obj);
-        }
-
-        public override int GetHashCode()
-        {
-            return mID.GetHashCode();
-        }
-
         public override string ToString()
         {
             return mID.ToString();
-        }
-
-        public static bool operator ==(NetworkPlayerID a, NetworkPlayerID b)
-        {
-            return a.mID == b.mID;
-        }
-
-        public static bool operator !=(NetworkPlayerID a, NetworkPlayerID b)
-        {
-            return a.mID != b.mID;
         }
     }
 }
