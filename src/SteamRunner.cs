@@ -70,8 +70,8 @@ namespace Systems.Online.Steam
 
 		private bool InternalStartup()
 		{
-			// Init runs only once; after Stop, mIsInitialized stays true, so a restart skips
-			// SteamAPI.Init.
+			// Init runs once per start; Stop clears mIsInitialized, so a restart runs SteamAPI.Init
+			// again.
 			if (!this.mIsInitialized)
 				this.mIsInitialized = SteamAPI.Init();
 
@@ -83,6 +83,7 @@ namespace Systems.Online.Steam
 			if (this.mIsInitialized)
 				SteamAPI.Shutdown();
 
+			this.mIsInitialized = false;
 			this.IsAlive = false;
 		}
 

@@ -9,6 +9,8 @@ using Example;
 
 using Steamworks;
 
+using Systems.Online.Network;
+
 using Xunit;
 
 namespace Tests
@@ -115,7 +117,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Two sessions at once: each ends with the hex of its own fresh ticket.
+        /// Two sessions at once: each ends with the hex of its own fresh ticket. Logged off,
+        /// Steam refuses the ticket and the session fails.
         /// </summary>
         [Fact]
         public void AuthenticationGivesTheTicketAsHex()
@@ -143,6 +146,12 @@ namespace Tests
 
             Assert.NotEqual(0u, handles[0]);
             Assert.NotEqual(handles[0], handles[1]);
+
+            SteamStandIn.SetLoggedOn(TestWorld.Ada, false);
+            var refused = host.Provider.Authentication.AuthenticateSession(null);
+            refused.Execute();
+            Assert.True(host.PumpUntil(() => refused.IsComplete()));
+            Assert.Equal(RequestStatus.Failed, refused.Status);
             host.Provider.Shutdown();
         }
 
@@ -166,13 +175,16 @@ namespace Tests
             var host = new Host();
             Assert.Equal(OnlineServiceStatus.Online, host.Provider.Status);
 
+            var connections = ((NetworkService)host.Provider.Networking).ConnectionManager;
             SteamStandIn.SetLoggedOn(TestWorld.Ada, false);
             host.Frame();
             Assert.Equal(OnlineServiceStatus.Offline, host.Provider.Status);
+            Assert.True(host.PumpUntil(() => !connections.IsMatchMakingConnected, 3));
 
             SteamStandIn.SetLoggedOn(TestWorld.Ada, true);
             host.Frame();
             Assert.Equal(OnlineServiceStatus.Online, host.Provider.Status);
+            Assert.True(host.PumpUntil(() => connections.IsMatchMakingConnected, 3));
             host.Provider.Shutdown();
         }
     }

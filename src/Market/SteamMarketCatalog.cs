@@ -75,13 +75,14 @@ namespace Systems.Online.Steam.Market
         public bool Load(uint expectedNumberOfDefinitions, IAttributeDatabase attributeDatabase)
         {
             mItems.Clear();
+            mVirtualCurrencyItems.Clear();
             // Sized from the count the caller reported; Steam may lower the count through the ref
-            // argument, but the loop still walks the whole array.
+            // argument, and the loop walks only the definitions Steam filled in.
             var defs = new SteamItemDef_t[(int)expectedNumberOfDefinitions];
             if (!SteamInventory.GetItemDefinitionIDs(defs, ref expectedNumberOfDefinitions))
                 return false;
 
-            for (int i = 0; i < defs.Length; i++)
+            for (int i = 0; i < expectedNumberOfDefinitions; i++)
             {
                 var marketItem = new SteamMarketItem(defs[i].m_SteamItemDef);
                 mItems.Add(marketItem);

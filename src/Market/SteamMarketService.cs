@@ -52,8 +52,7 @@ namespace Systems.Online.Steam.Market
                 // Result is null when the task failed, which falls through to the empty catalog
                 // below.
                 var catalog = request.ResultCastAs<IMarketCatalog>();
-                if (!sFakeFailLoadCatalog.Value)
-                    mMarketCatalog = catalog.Result;
+                mMarketCatalog = sFakeFailLoadCatalog.Value ? null : catalog.Result;
 
                 // store an empty catalog if the catalog failed to download
                 mMarketCatalog ??= new SteamMarketCatalog(string.Empty);

@@ -52,12 +52,12 @@ namespace Systems.Online.Steam.Network
         {
             base.Update();
 
-            // At most once per 1000 ms, the matchmaking flag is set back to true.
+            // At most once per 1000 ms, the matchmaking flag is set from Steam's logged-on state.
             if ((mClock.GetElapsedTimeSinceStart() - mLastSteamTestTimeMS) >= kUpdateIntervalTimeMS)
             {
                 // This write is made without mLockObject, although the getter reads the flag under
                 // that lock.
-                mIsMatchMakingConnected = true;
+                mIsMatchMakingConnected = SteamUser.BLoggedOn();
                 mLastSteamTestTimeMS = mClock.GetElapsedTimeSinceStart();
             }
         }

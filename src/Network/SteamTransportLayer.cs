@@ -38,14 +38,16 @@ namespace Systems.Online.Steam.Network
 
         public override void Initialize(IClock clock, NetworkMessageFactory messageFactory)
         {
-            // These callbacks are registered with the game server variants; the shown code never
-            // disposes them, and Shutdown does nothing.
+            // These callbacks are registered with the game server variants and disposed in
+            // Shutdown.
             mCallbackP2PSessionRequest = Callback<P2PSessionRequest_t>.CreateGameServer(OnP2PSessionRequest);
             mCallbackP2PSessionConnectFail = Callback<P2PSessionConnectFail_t>.CreateGameServer(OnP2PSessionConnectFail);
         }
 
         public override void Shutdown()
         {
+            mCallbackP2PSessionRequest.Dispose();
+            mCallbackP2PSessionConnectFail.Dispose();
         }
 
         public override bool SendNetworkData(byte[] data, int numBytesToSend, NetworkPlayerID peer)

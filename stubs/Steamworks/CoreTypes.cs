@@ -90,6 +90,7 @@ namespace Steamworks
 		k_EResultNone = 0,
 		k_EResultOK = 1,
 		k_EResultFail = 2,
+		k_EResultNoConnection = 3,
 		k_EResultFileNotFound = 9,
 		k_EResultAccessDenied = 15,
 		k_EResultPending = 22,
@@ -136,6 +137,7 @@ namespace Steamworks
 	public struct GetAuthSessionTicketResponse_t
 	{
 		public HAuthTicket m_hAuthTicket;
+		public EResult m_eResult;
 	}
 
 	/// <summary>

@@ -231,6 +231,12 @@ namespace Steamworks
 			}
 		}
 
+		public static void DestroyResult(SteamInventoryResult_t result)
+		{
+			lock (SteamStandIn.Sync)
+				SteamStandIn.InventoryResults.Remove(result.m_SteamInventoryResult);
+		}
+
 		/// <summary>The items of a ready, successful result; with items null, only the count.</summary>
 		public static bool GetResultItems(SteamInventoryResult_t result, SteamItemDetails_t[] items, ref uint count)
 		{

@@ -25,7 +25,8 @@ namespace Steamworks
 
 		/// <summary>
 		/// Writes a fresh ticket (the Steam ID, the app ID, the handle and random bytes) into
-		/// ticket and posts GetAuthSessionTicketResponse_t for its handle.
+		/// ticket and posts GetAuthSessionTicketResponse_t for its handle (no connection while the
+		/// user is logged off).
 		/// </summary>
 		public static HAuthTicket GetAuthSessionTicket(byte[] ticket, int maxTicket, out uint ticketSize)
 		{
@@ -41,7 +42,11 @@ namespace Steamworks
 
 			ticketSize = (uint)Math.Min(kTicketSize, maxTicket);
 			Array.Copy(data, ticket, ticketSize);
-			SteamStandIn.Post(SteamStandIn.CurrentUser, new GetAuthSessionTicketResponse_t { m_hAuthTicket = handle });
+			SteamStandIn.Post(SteamStandIn.CurrentUser, new GetAuthSessionTicketResponse_t
+			{
+				m_hAuthTicket = handle,
+				m_eResult = BLoggedOn() ? EResult.k_EResultOK : EResult.k_EResultNoConnection
+			});
 			return handle;
 		}
 	}

@@ -31,9 +31,13 @@ namespace Systems.Online.Steam.Authentication.Tasks
             // arrive before there is a listener.
             mAuthTicketHandler = Callback<GetAuthSessionTicketResponse_t>.Create(OnGetAuthSessionTicketResponse);
             mTicket = new AuthToken();
-            // The return value is not checked; a failed load means a zero handle that no response
-            // will match.
-            mTicket.Load();
+            // A failed load means a zero handle that no response would match, so the task fails
+            // at once.
+            if (!mTicket.Load())
+            {
+              OnError(EResult.k_EResultFail);
+              break;
+            }
             SteamState = eSteamState.PendingResult;
             break;
           }
@@ -51,6 +55,7 @@ namespace Systems.Online.Steam.Authentication.Tasks
           }
         case eSteamState.Complete:
           {
+            mAuthTicketHandler.Dispose();
             break;
           }
       }
@@ -61,6 +66,12 @@ namespace Systems.Online.Steam.Authentication.Tasks
       // Responses for other tickets are ignored, because the callback fires for every ticket in
       // this process.
       if (pCallback.m_hAuthTicket.m_HAuthTicket != mTicket.TicketHandle) return;
+
+      if (pCallback.m_eResult != EResult.k_EResultOK)
+      {
+        OnError(pCallback.m_eResult);
+        return;
+      }
 
       mTaskResult = mTicket;
       SteamState = eSteamState.ResultSuccess;

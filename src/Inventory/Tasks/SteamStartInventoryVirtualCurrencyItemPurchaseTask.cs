@@ -83,8 +83,12 @@ namespace Systems.Online.Steam.Inventory.Tasks
         case eSteamState.ResultTimeout:
         case eSteamState.ResultSuccess:
         case eSteamState.ResultError:
+          {
+            break;
+          }
         case eSteamState.Complete:
           {
+            SteamInventory.DestroyResult(mResult);
             break;
           }
       }

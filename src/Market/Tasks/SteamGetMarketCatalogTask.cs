@@ -93,9 +93,12 @@ namespace Systems.Online.Steam.Market.Tasks
             if (mMarketCatalog == null)
                 return;
 
-            // The return value of Load is ignored, so a failed load still reports success with a
-            // partly filled or empty catalog.
-            mMarketCatalog.Load(mExpectedNumberOfDefinitions, mAttributeDatabase);
+            // A failed load ends the task in error, and the service falls back to an empty catalog.
+            if (!mMarketCatalog.Load(mExpectedNumberOfDefinitions, mAttributeDatabase))
+            {
+                OnError(EResult.k_EResultFail);
+                return;
+            }
 
             // we got a success!
             mTaskResult = mMarketCatalog;
