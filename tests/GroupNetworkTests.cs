@@ -50,10 +50,12 @@ namespace Tests
         {
             public readonly List<string> Log = new List<string>();
             public readonly SteamLegacyLobby Lobby;
+            public readonly IPlayerGroupProxy Proxy;
 
             public Legacy(Host h, ILobbySession session)
             {
                 Lobby = h.Features.Lobby.CreateLegacyLobby(h.Provider, session);
+                Proxy = (IPlayerGroupProxy)session;
                 Lobby.NetworkEventDispatched += (e, t) => Log.Add(e is PlayerJoinEvent j ? "join " + j.PlayerID : e is PlayerChatEvent c ? "chat " + c.PlayerID + " " + c.ChatText : e.GetType().Name);
                 Lobby.PlayerKick += (id, p) => Log.Add("kick " + p);
                 Lobby.PlayerSetHost += (id, p) => Log.Add("sethost " + p);
@@ -157,6 +159,9 @@ namespace Tests
 
                 a.Do(h => host.Lobby.SendChatMessage(PlayerChatType.All, "hello"));
                 Assert.True(g.WaitUntil(h => client.Has("chat " + sAda + " hello")));
+                // A variance ping reaches the lobby and the listeners after it.
+                a.Do(h => host.Proxy.Send(new SessionPlayerVariancePingMessage(30, id)));
+                Assert.True(g.WaitUntil(h => client.Has("SessionPlayerVariancePingEvent") && client.Log.Contains("msg SessionPlayerVariancePing " + sAda)));
 
                 // Host migration: the new host resends the global metadata.
                 a.Do(h => host.Lobby.SetHost(sGrace));
@@ -226,10 +231,14 @@ namespace Tests
                 Assert.True(a.WaitUntil(h => host.Log.Contains("msg " + sGrace + " after")));
                 Assert.Equal(new[] { sAda, sGrace }, a.Do(h => host.Proxy.MemberIDs.ToArray()));
 
-                // The host can; a message for another player is skipped, a large one survives LZ4.
+                // The host can; a message for another player is skipped, one too large for a chat
+                // entry once compressed is not sent, a large one that fits survives LZ4.
                 string large = string.Concat(Enumerable.Repeat("lobby chat 0123456789 ", 1200));
+                var random = new Random(1);
+                string noise = new string(Enumerable.Range(0, 8000).Select(i => (char)random.Next(33, 127)).ToArray());
                 a.Do(h => host.Proxy.Send(new Presence(stranger, Presence.PresenceStatus.Joined, id)));
                 a.Do(h => host.Proxy.Send(stranger, Chat("not for you")));
+                a.Do(h => host.Proxy.Send(sGrace, Chat(noise)));
                 a.Do(h => host.Proxy.Send(sGrace, Chat(large)));
                 Assert.True(g.WaitUntil(h => client.Log.Any(e => e.StartsWith("msg "))));
                 Assert.Equal(new[] { "join " + stranger, "msg " + sAda + " " + large }, g.Do(h => client.Log.Skip(2).ToArray()));

@@ -6,6 +6,7 @@ using Carbon.Attributes;
 using Carbon.Network;
 using Carbon.Online;
 using Carbon.Online.MatchMaking;
+using Carbon.Online.Profile;
 
 using Example;
 
@@ -192,6 +193,8 @@ namespace Tests
             Assert.Equal(new object[] { "duel", 7, "duel", 4, 1, Ada, "bo3" },
                 new object[] { d.Name, d.Build, d.Playlist, d.SlotsMaximum, d.SlotsActive, d.HostPlayerID.ID, d.KeyValues.Single().Value });
             Assert.Null(b.Do(h => Mm(h).GetLobbyDetails("duel")));
+            // A lobby that does not exist: the request fails.
+            Assert.Equal(RequestStatus.Failed, Run(b, h => Mm(h).GetLobbyDetails((Sid(lobby).m_SteamID + 1).ToString())).Status);
 
             var session = (ILobbyBeacon)Join(b, lobby.Id).Result;
             var aSaw = new List<ulong>();
@@ -199,6 +202,8 @@ namespace Tests
             a.Do(h => ((IPlayerGroupProxy)lobby).OnHostMigrated += (g, from, to) => aSaw.Add(to.ID));
             b.Do(h => ((IPlayerGroupProxy)session).OnHostMigrated += (g, from, to) => bSaw.Add(to.ID));
 
+            // Only the owner may hand the lobby over.
+            Assert.Equal(RequestStatus.Failed, Run(b, h => MmHost(h).ChangeLobbyHost(lobby.Id, new NetworkPlayerID(Grace))).Status);
             var change = Run(a, h => MmHost(h).ChangeLobbyHost(lobby.Id, new NetworkPlayerID(Grace)));
             Assert.Equal(RequestStatus.Success, change.Status);
             Assert.True(b.WaitUntil(h => session.IsHost && bSaw.SequenceEqual(new[] { Grace })));
@@ -207,6 +212,25 @@ namespace Tests
             // The host leaves: the other member becomes host.
             Run(b, h => Mm(h).LeaveLobby(session.Id));
             Assert.True(a.WaitUntil(h => lobby.IsHost && aSaw.Last() == Ada));
+        }
+
+        [Fact]
+        public void JoinerLoadsEachMembersOwnAvatar()
+        {
+            TestWorld.Reset();
+            // Linus is nobody's friend: his client has no other member's avatar cached.
+            var linus = SteamStandIn.AddUser(76561198000000003, "Linus", "FI");
+            using var a = new Player(TestWorld.Ada);
+            using var b = new Player(TestWorld.Grace);
+            using var c = new Player(linus);
+            var lobby = Create(a, new Beacon { Name = "trio" });
+            Join(b, lobby.Id);
+            Assert.True(b.WaitUntil(h => new[] { TestWorld.Ada, TestWorld.Grace }.All(m => SteamMatchmaking.GetLobbyMemberData(Sid(lobby), m, "__member__teamid") == "-1")));
+
+            // The stand-in paints each avatar with the low byte of its user's id.
+            var session = (ILobbySession)Join(c, lobby.Id).Result;
+            Assert.True(c.WaitUntil(h => session.Members.Count() == 3 && session.Members.All(m => ((IPlayerProfile)m).Avatar != null)));
+            Assert.All(c.Do(h => session.Members.ToArray()), m => Assert.Equal((byte)ulong.Parse(m.Id), ((IPlayerProfile)m).Avatar.RawData[0]));
         }
 
         [Fact]

@@ -291,6 +291,8 @@ namespace Systems.Online.Steam.MatchMaking
 
 		protected override void InternalPlayerLeave(NetworkPlayerID playerID)
 		{
+			if (mLobbyMembers.TryGetValue(playerID.ID, out ILobbyMember member))
+				((SteamLobbyMember)member).Cleanup();
 			// Removing a missing ID is a no-op, so repeated leave events do no harm.
 			mLobbyMembers.Remove(playerID.ID);
 			
@@ -402,6 +404,10 @@ namespace Systems.Online.Steam.MatchMaking
 
 			private void OnAvatarLoaded(AvatarImageLoaded_t callback)
 			{
+				// The callback fires for every user's avatar; only this member's own is taken.
+				if (callback.m_steamID != SteamId)
+					return;
+
 				mAvatar = new SteamPlayerAvatar();
 				mAvatar.Load(callback.m_iImage, callback.m_iWide, callback.m_iTall);
 				// One-shot: the handler is dropped after the first load.
@@ -409,6 +415,14 @@ namespace Systems.Online.Steam.MatchMaking
 				mAvatarLoadedHandler = null;
 
 				mProfileService.ProfileAvatarChanged(SteamId.ToString(), this);
+			}
+			
+			// Drops a pending avatar-loaded handler, so a member that left no longer receives it.
+			public void Cleanup()
+			{
+				if (mAvatarLoadedHandler != null)
+					mAvatarLoadedHandler.Dispose();
+				mAvatarLoadedHandler = null;
 			}
 			
 			public void SetAutomatchInfo(AutomatchLobbyMember automatchLobbyMember, int teamID)

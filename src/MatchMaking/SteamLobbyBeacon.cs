@@ -168,20 +168,23 @@ namespace Systems.Online.Steam.MatchMaking
             // it in without making any changes to ourselves
             // or making any assumptions about names.
 
-            mMetaData.Clear();
-            for (int iter = (SteamMatchmaking.GetLobbyDataCount(SteamId) - 1); iter >= 0; iter--)
+            lock (mLockObject)
             {
-                string key;
-                string value;
-                // Values longer than 8192 characters come back truncated.
-                if (SteamMatchmaking.GetLobbyDataByIndex(SteamId, iter, out key, (int)Steamworks.Constants.k_nMaxLobbyKeyLength, out value, 8192) == false)
+                mMetaData.Clear();
+                for (int iter = (SteamMatchmaking.GetLobbyDataCount(SteamId) - 1); iter >= 0; iter--)
                 {
-                    continue;
-                }
+                    string key;
+                    string value;
+                    // Values longer than 8192 characters come back truncated.
+                    if (SteamMatchmaking.GetLobbyDataByIndex(SteamId, iter, out key, (int)Steamworks.Constants.k_nMaxLobbyKeyLength, out value, 8192) == false)
+                    {
+                        continue;
+                    }
 
-                if (ReadMetaData(key, value) == false)
-                {
-                    this.mMetaData[key] = value;
+                    if (ReadMetaData(key, value) == false)
+                    {
+                        this.mMetaData[key] = value;
+                    }
                 }
             }
         }
@@ -373,9 +376,12 @@ namespace Systems.Online.Steam.MatchMaking
         public string GetMetaDataItem(string key)
         {
             string result = string.Empty;
-            if (mMetaData.TryGetValue(key, out result) == false)
+            lock (mLockObject)
             {
-                result = string.Empty;
+                if (mMetaData.TryGetValue(key, out result) == false)
+                {
+                    result = string.Empty;
+                }
             }
             return result;
         }

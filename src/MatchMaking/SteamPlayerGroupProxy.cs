@@ -357,10 +357,14 @@ namespace Systems.Online.Steam.MatchMaking
             }
 
             // finalLen is the compressed size. It is bounded by the 4096-byte Steam buffer, and
-            // the whole result is sent as a single chat entry.
+            // the whole result is sent as a single chat entry; a message that does not fit makes
+            // Encode return a negative length and is not sent.
             int finalLen = LZ4Codec.Encode(this.mOutgoingMessageBuffer, 0, mOutgoingDataCachedWriter.DataLength, this.mOutgoingSteamBuffer, 0, 4096);
             
-            SteamMatchmaking.SendLobbyChatMsg(mGroupID, mOutgoingSteamBuffer, finalLen);
+            if (finalLen > 0)
+            {
+                SteamMatchmaking.SendLobbyChatMsg(mGroupID, mOutgoingSteamBuffer, finalLen);
+            }
         }
 
         // Sends a message to the group.

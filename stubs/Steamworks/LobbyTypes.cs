@@ -27,6 +27,7 @@ namespace Steamworks
 	public enum ELobbyComparison
 	{
 		k_ELobbyComparisonEqual = 0,
+		k_ELobbyComparisonNotEqual = 3,
 	}
 
 	/// <summary>
@@ -102,12 +103,14 @@ namespace Steamworks
 	}
 
 	/// <summary>
-	/// Callback: a lobby's data changed (member == lobby) or a member's data did (member == that user).
+	/// Callback: a lobby's data changed (member == lobby) or a member's data did (member == that user);
+	/// m_bSuccess is 0 when the requested lobby does not exist.
 	/// </summary>
 	public struct LobbyDataUpdate_t
 	{
 		public ulong m_ulSteamIDLobby;
 		public ulong m_ulSteamIDMember;
+		public byte m_bSuccess;
 	}
 
 	/// <summary>

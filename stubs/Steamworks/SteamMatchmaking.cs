@@ -151,13 +151,13 @@ namespace Steamworks
 		}
 
 		/// <summary>
-		/// Keeps the lobbies whose value of the key ("" when unset) equals the value; Equal is the only comparison.
+		/// Keeps the lobbies whose value of the key ("" when unset) equals the value, or for NotEqual differs from it.
 		/// </summary>
 		public static void AddRequestLobbyListStringFilter(string key, string value, ELobbyComparison comparison)
 		{
 			lock (SteamStandIn.Sync)
 			{
-				SteamStandIn.Search().Filters.Add(l => GetLobbyData(l.Id, key) == value);
+				SteamStandIn.Search().Filters.Add(l => (GetLobbyData(l.Id, key) == value) != (comparison == ELobbyComparison.k_ELobbyComparisonNotEqual));
 			}
 		}
 
@@ -196,7 +196,8 @@ namespace Steamworks
 		}
 
 		/// <summary>
-		/// For an existing lobby, posts its LobbyDataUpdate_t to the caller and returns true.
+		/// Posts the lobby's LobbyDataUpdate_t to the caller and returns true; for a lobby that does
+		/// not exist the update has m_bSuccess 0.
 		/// </summary>
 		public static bool RequestLobbyData(CSteamID lobbyId)
 		{
@@ -204,7 +205,10 @@ namespace Steamworks
 			{
 				var lobby = SteamStandIn.FindLobby(lobbyId);
 				if (lobby == null)
-					return false;
+				{
+					SteamStandIn.Post(SteamStandIn.CurrentUser, new LobbyDataUpdate_t { m_ulSteamIDLobby = lobbyId.m_SteamID, m_ulSteamIDMember = lobbyId.m_SteamID });
+					return true;
+				}
 
 				SteamStandIn.Post(SteamStandIn.CurrentUser, SteamStandIn.DataUpdate(lobby, lobby.Id));
 				return true;

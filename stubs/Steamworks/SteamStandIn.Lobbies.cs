@@ -90,7 +90,7 @@ namespace Steamworks
 
 		internal static LobbyDataUpdate_t DataUpdate(Lobby lobby, CSteamID member)
 		{
-			return new LobbyDataUpdate_t { m_ulSteamIDLobby = lobby.Id.m_SteamID, m_ulSteamIDMember = member.m_SteamID };
+			return new LobbyDataUpdate_t { m_ulSteamIDLobby = lobby.Id.m_SteamID, m_ulSteamIDMember = member.m_SteamID, m_bSuccess = 1 };
 		}
 
 		/// <summary>

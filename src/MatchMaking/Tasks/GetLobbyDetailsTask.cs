@@ -63,6 +63,13 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
 			// The callback fires for any lobby, so updates for other IDs are ignored.
 			if (pCallback.m_ulSteamIDLobby == mLobbyID.m_SteamID)
 			{
+				// A cleared success flag means the lobby does not exist (any more).
+				if (pCallback.m_bSuccess == 0)
+				{
+					OnMatchMakingError(EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist);
+					return;
+				}
+
 				SteamLobbyBeacon details = new SteamLobbyBeacon(mLobbyID.m_SteamID);
 				details.LoadDetails();
 				

@@ -33,12 +33,17 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
                     {
                         CSteamID newHostID = new CSteamID(mNewHostId.ID);
 
-                        // SetLobbyOwner's return value is ignored, so the task reports success
-                        // even if the platform refuses the change.
-                        SteamMatchmaking.SetLobbyOwner(lobbyID, newHostID);
-
-                        // Sets Status directly without moving SteamState on.
-                        Status = RequestStatus.Success;
+                        // A refused change (the caller is not the owner or the new host is not a
+                        // member) fails the task.
+                        if (SteamMatchmaking.SetLobbyOwner(lobbyID, newHostID) == false)
+                        {
+                            OnError(EResult.k_EResultFail);
+                        }
+                        else
+                        {
+                            // Sets Status directly without moving SteamState on.
+                            Status = RequestStatus.Success;
+                        }
                     }
                     break;
 

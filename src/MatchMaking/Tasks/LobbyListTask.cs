@@ -59,9 +59,9 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
                                 switch (filter.FilterType)
                                 {
                                     case LobbyFilter.eFilterType.HasKey:
-                                        // HasKey is expressed as an equality test against an empty
-                                        // string.
-                                        SteamMatchmaking.AddRequestLobbyListStringFilter(filter.Key, string.Empty, ELobbyComparison.k_ELobbyComparisonEqual);
+                                        // HasKey is expressed as a not-equal test against an empty
+                                        // string, which an unset key reads as.
+                                        SteamMatchmaking.AddRequestLobbyListStringFilter(filter.Key, string.Empty, ELobbyComparison.k_ELobbyComparisonNotEqual);
                                         break;
                                     case LobbyFilter.eFilterType.String:
                                         SteamMatchmaking.AddRequestLobbyListStringFilter(filter.Key, filter.StringValue, ELobbyComparison.k_ELobbyComparisonEqual);
@@ -146,14 +146,18 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
         {
             SteamLobbyBeacon tmpLobbyPtr;
             // Updates for lobbies this task did not request are ignored. Each requested lobby is
-            // removed once, so repeated updates are not added twice.
+            // removed once, so repeated updates are not added twice, and a lobby that no longer
+            // exists (success flag cleared) is left out.
             if (mPendingLobbyData.TryGetValue(callback.m_ulSteamIDLobby, out tmpLobbyPtr))
             {
                 mPendingLobbyData.Remove(callback.m_ulSteamIDLobby);
 
-                tmpLobbyPtr.LoadDetails();
+                if (callback.m_bSuccess != 0)
+                {
+                    tmpLobbyPtr.LoadDetails();
 
-                mLobbyDetails.Add(tmpLobbyPtr);
+                    mLobbyDetails.Add(tmpLobbyPtr);
+                }
             }
 
             // The task finishes only when every pending lobby has reported, and not before the
