@@ -26,8 +26,8 @@ namespace Game.Online
 		/// </summary>
 		private readonly List<NetworkPlayerID> mCountdownAcks = new List<NetworkPlayerID>(6);
 		/// <summary>
-		/// Players who left since the last host migration, so a departed previous host's loadout
-		/// can be cleared on migration.
+		/// Players who left since the last host migration, so a departed previous host can be
+		/// reported as leaving with the HostMigrate reason.
 		/// </summary>
 		private readonly List<NetworkPlayerID> mLeavedPlayers = new List<NetworkPlayerID>(10);
 		public string HostPlayerName;
@@ -143,12 +143,13 @@ namespace Game.Online
 			{
 				SendGlobalMetaDataToSpecifiedClients(PlayerGroupMetaDataSendType.New, PlayerIDs);
 
-				// A previous host that already left was reported as leaving when it left; here
-				// its loadout is cleared so its slot can be reused.
+				// A previous host that already left is reported as leaving only here, and its
+				// loadout is cleared so its slot can be reused.
 				if (mLeavedPlayers.Contains(preHost))
 				{
 					if (LobbyData != null)
 					{
+						InvokeOnPlayerLeave(preHost, PlayerGroupLeaveReason.HostMigrate);
 						LobbyData.ResetPlayerLoadout(preHost);
 					}
 				}
