@@ -80,6 +80,8 @@ namespace Tests
             TestWorld.Reset();
             var linus = SteamStandIn.AddUser(76561198000000003, "Linus");
             SteamStandIn.MakeFriends(TestWorld.Ada, linus);
+            // A blocked user is on Steam's list but is no friend.
+            SteamStandIn.Block(TestWorld.Ada, SteamStandIn.AddUser(76561198000000004, "Mallory"));
             var host = new Host();
 
             var request = host.Provider.Social.GetFriendList();

@@ -33,7 +33,7 @@ namespace Tests
         /// Ada (GB, the local user) and her friend Grace, two strangers, the example's stats and
         /// Europe_1V1 ranked Grace 1350, Carol 1300, Ada 1200, Dan 1000.
         /// </summary>
-        private static Host Start(string country = "GB")
+        private static Host Start(string country = "GB", string undefinedStat = null)
         {
             SteamStandIn.Reset();
             TestWorld.Ada = SteamStandIn.AddUser(76561198000000001, "Ada", country);
@@ -41,7 +41,7 @@ namespace Tests
             SteamStandIn.MakeFriends(TestWorld.Ada, TestWorld.Grace);
             sCarol = SteamStandIn.AddUser(76561198000000003, "Carol", "FR");
             sDan = SteamStandIn.AddUser(76561198000000004, "Dan", "DE");
-            foreach (var stat in new[] { "Wins", "Losses", "MatchesPlayed", "51" })
+            foreach (var stat in new[] { "Wins", "Losses", "MatchesPlayed", "51" }.Where(s => s != undefinedStat))
                 SteamStandIn.AddStat(stat);
             SteamStandIn.SetUserStat(TestWorld.Ada, "Wins", 7);
             SteamStandIn.SetUserStat(TestWorld.Ada, "51", 1500);
@@ -92,6 +92,20 @@ namespace Tests
             SteamStandIn.SetUserStat(TestWorld.Ada, "Losses", 2);
             var second = Run(host, statistics.RetrievePlayerStats());
             Assert.Equal(2, Stats(second.Result)["Losses"].Value);
+            host.Provider.Shutdown();
+        }
+
+        [Fact]
+        public void RetrieveFailsWithTheRequestAndReadsPastAnUndefinedStat()
+        {
+            var host = Start(undefinedStat: "Losses");
+            var statistics = host.Provider.Statistics;
+
+            SteamStandIn.SetStatsRequestFail(true);
+            Assert.Equal(RequestStatus.Error, Run(host, statistics.RetrievePlayerStats()).Status);
+            SteamStandIn.SetStatsRequestFail(false);
+            var stats = Stats(Run(host, statistics.RetrievePlayerStats()).Result);
+            Assert.Equal((7, 0, 1500), (stats["Wins"].Value, stats["Losses"].Value, stats["51"].Value));
             host.Provider.Shutdown();
         }
 

@@ -143,6 +143,11 @@ namespace Tests
             edit.ID = graces;
             var refused = rig.Run(rig.UGC.EditItem(edit, "not mine"));
             Assert.Equal(RequestStatus.Error, refused.Status);
+            Assert.Equal(RequestStatus.Error, rig.Run(rig.UGC.DeleteItem(graces)).Status);
+            edit.ID = 1;
+            Assert.Equal(RequestStatus.Error, rig.Run(rig.UGC.EditItem(edit, "no such item")).Status);
+            SteamStandIn.SetLoggedOn(TestWorld.Ada, false);
+            Assert.Equal(RequestStatus.Error, rig.Run(rig.UGC.CreateItem()).Status);
         }
 
         [Theory]

@@ -64,9 +64,8 @@ namespace Systems.Online.Steam.Statistics
 					}
 
 					int statValue = 0;
-					// Once result is false the && skips GetUserStat, so every later stat is stored
-					// as 0.
-					result = result && SteamUserStats.GetUserStat(playerId, statName, out statValue);
+					// Every stat is read, even after a failed one, so only the failed ones are 0.
+					result = SteamUserStats.GetUserStat(playerId, statName, out statValue) && result;
 
 					mStatistics.Add(statName, new Statistic
 					{

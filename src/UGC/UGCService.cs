@@ -71,6 +71,11 @@ namespace Systems.Online.Steam.UGC
             {
                 mQueryCompleteHandler.Dispose();
                 mQueryCompleteHandler = null;
+                // The pending query's handle is released too, unless the API is already shut down.
+                if (Runner.IsAlive)
+                {
+                    SteamUGC.ReleaseQueryUGCRequest(mQueryRequestHandle);
+                }
             }
         }
 

@@ -92,6 +92,7 @@ namespace Steamworks
 		k_EResultFail = 2,
 		k_EResultFileNotFound = 9,
 		k_EResultAccessDenied = 15,
+		k_EResultNotLoggedOn = 21,
 		k_EResultPending = 22,
 	}
 
@@ -100,6 +101,8 @@ namespace Steamworks
 	/// </summary>
 	public enum EFriendFlags
 	{
+		k_EFriendFlagBlocked = 0x01,
+		k_EFriendFlagImmediate = 0x04,
 		k_EFriendFlagAll = 0xFFFF,
 	}
 

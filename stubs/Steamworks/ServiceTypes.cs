@@ -101,6 +101,7 @@ namespace Steamworks
 	/// <summary>Callback: a user's stats arrived (SteamUserStats.RequestCurrentStats).</summary>
 	public struct UserStatsReceived_t
 	{
+		public EResult m_eResult;
 		public CSteamID m_steamIDUser;
 	}
 

@@ -61,16 +61,27 @@ namespace Steamworks
 
 		public static int GetFriendCount(EFriendFlags flags)
 		{
-			lock (SteamStandIn.Sync)
-				return SteamStandIn.FindUser(SteamStandIn.CurrentUser).Friends.Count;
+			return Listed(flags).Count;
 		}
 
 		public static CSteamID GetFriendByIndex(int index, EFriendFlags flags)
 		{
+			var friends = Listed(flags);
+			return index >= 0 && index < friends.Count ? friends[index] : CSteamID.Nil;
+		}
+
+		/// <summary>The calling user's immediate friends and blocked users that the flags ask for, in that order.</summary>
+		static System.Collections.Generic.List<CSteamID> Listed(EFriendFlags flags)
+		{
 			lock (SteamStandIn.Sync)
 			{
-				var friends = SteamStandIn.FindUser(SteamStandIn.CurrentUser).Friends;
-				return index >= 0 && index < friends.Count ? friends[index] : CSteamID.Nil;
+				var user = SteamStandIn.FindUser(SteamStandIn.CurrentUser);
+				var listed = new System.Collections.Generic.List<CSteamID>();
+				if ((flags & EFriendFlags.k_EFriendFlagImmediate) != 0)
+					listed.AddRange(user.Friends);
+				if ((flags & EFriendFlags.k_EFriendFlagBlocked) != 0)
+					listed.AddRange(user.Blocked);
+				return listed;
 			}
 		}
 

@@ -156,6 +156,7 @@ namespace Steamworks
 		internal static readonly List<ItemDefinition> ItemDefinitions = new List<ItemDefinition>();
 		internal static string Currency = "USD";
 		internal static bool ItemDefinitionsFail;
+		internal static bool StatsRequestFail;
 		internal static readonly Dictionary<int, InventoryResult> InventoryResults = new Dictionary<int, InventoryResult>();
 		internal static readonly Dictionary<ulong, Order> Orders = new Dictionary<ulong, Order>();
 		internal static readonly List<WorkshopItem> WorkshopItems = new List<WorkshopItem>();
@@ -371,6 +372,7 @@ namespace Steamworks
 			ItemDefinitions.Clear();
 			Currency = "USD";
 			ItemDefinitionsFail = false;
+			StatsRequestFail = false;
 			InventoryResults.Clear();
 			Orders.Clear();
 			WorkshopItems.Clear();
@@ -391,6 +393,13 @@ namespace Steamworks
 		{
 			lock (Sync)
 				PlayerOf(user).Stats[name] = value;
+		}
+
+		/// <summary>Makes RequestCurrentStats fail: UserStatsReceived_t comes with k_EResultFail and nothing is cached.</summary>
+		public static void SetStatsRequestFail(bool fail)
+		{
+			lock (Sync)
+				StatsRequestFail = fail;
 		}
 
 		/// <summary>Adds an achievement that exists.</summary>

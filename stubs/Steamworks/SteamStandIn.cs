@@ -22,6 +22,7 @@ namespace Steamworks
 			internal string Name;
 			internal string Country;
 			internal readonly List<CSteamID> Friends = new List<CSteamID>();
+			internal readonly List<CSteamID> Blocked = new List<CSteamID>();
 			internal bool LoggedOn = true;
 			internal int AvatarWidth;
 			internal int AvatarHeight;
@@ -251,6 +252,15 @@ namespace Steamworks
 				userB.CachedPersonas.Add(a.m_SteamID);
 				userB.LoadedAvatars.Add(a.m_SteamID);
 			}
+		}
+
+		/// <summary>
+		/// Makes a user block another, who is then on the user's friends list as blocked only.
+		/// </summary>
+		public static void Block(CSteamID user, CSteamID other)
+		{
+			lock (Sync)
+				FindUser(user).Blocked.Add(other);
 		}
 
 		/// <summary>

@@ -11,12 +11,22 @@ namespace Steamworks
 	/// </summary>
 	public static class SteamUGC
 	{
-		/// <summary>Creates an empty private item owned by the user; answers CreateItemResult_t.</summary>
+		/// <summary>
+		/// Creates an empty private item owned by the user; answers CreateItemResult_t
+		/// (k_EResultNotLoggedOn, no item, while the user is logged off).
+		/// </summary>
 		public static SteamAPICall_t CreateItem(AppId_t app, EWorkshopFileType type)
 		{
 			lock (SteamStandIn.Sync)
 			{
 				var user = SteamStandIn.CurrentUser;
+				if (!SteamStandIn.FindUser(user).LoggedOn)
+				{
+					var refused = SteamStandIn.NewCall();
+					SteamStandIn.PostResult(user, refused, new CreateItemResult_t { m_eResult = EResult.k_EResultNotLoggedOn });
+					return refused;
+				}
+
 				var id = SteamStandIn.AddWorkshopItem(user, string.Empty, string.Empty);
 				var item = SteamStandIn.FindWorkshopItem(id);
 				item.App = app;
@@ -92,7 +102,7 @@ namespace Steamworks
 
 		/// <summary>
 		/// Applies the update to an item of the user's (the tag removals before the additions);
-		/// answers SubmitItemUpdateResult_t.
+		/// answers SubmitItemUpdateResult_t, with no item id for an item that does not exist.
 		/// </summary>
 		public static SteamAPICall_t SubmitItemUpdate(UGCUpdateHandle_t h, string changeNote)
 		{
@@ -115,7 +125,7 @@ namespace Steamworks
 				}
 
 				var call = SteamStandIn.NewCall();
-				SteamStandIn.PostResult(user, call, new SubmitItemUpdateResult_t { m_eResult = result, m_nPublishedFileId = new PublishedFileId_t(update.Item) });
+				SteamStandIn.PostResult(user, call, new SubmitItemUpdateResult_t { m_eResult = result, m_nPublishedFileId = new PublishedFileId_t(item == null ? 0 : update.Item) });
 				return call;
 			}
 		}

@@ -56,14 +56,15 @@ namespace Steamworks
 			return true;
 		}
 
-		/// <summary>Caches the user's stats in the client and posts UserStatsReceived_t.</summary>
+		/// <summary>Caches the user's stats in the client (unless the request fails) and posts UserStatsReceived_t.</summary>
 		public static bool RequestCurrentStats()
 		{
 			lock (SteamStandIn.Sync)
 			{
 				var user = SteamStandIn.CurrentUser;
-				SteamStandIn.PlayerOf(user).StatsCached = true;
-				SteamStandIn.Post(user, new UserStatsReceived_t { m_steamIDUser = user });
+				var fail = SteamStandIn.StatsRequestFail;
+				SteamStandIn.PlayerOf(user).StatsCached |= !fail;
+				SteamStandIn.Post(user, new UserStatsReceived_t { m_eResult = fail ? EResult.k_EResultFail : EResult.k_EResultOK, m_steamIDUser = user });
 				return true;
 			}
 		}

@@ -113,10 +113,13 @@ namespace Systems.Online.Steam.Profile.Tasks
             // Initiate avatar image load.
             var avatarHandle = SteamFriends.GetLargeFriendAvatar(mSteamID);
             // A handle of -1 means Steam is still fetching the image; the task then waits for
-            // AvatarImageLoaded for this user.
+            // AvatarImageLoaded for this user; a later persona update keeps the one registration.
             if (avatarHandle == -1)
             {
-                mAvatarLoadedHandler = Callback<AvatarImageLoaded_t>.Create(OnAvatarLoaded);
+                if (mAvatarLoadedHandler == null)
+                {
+                    mAvatarLoadedHandler = Callback<AvatarImageLoaded_t>.Create(OnAvatarLoaded);
+                }
                 SteamState = eSteamState.PendingResult;
             }
             else

@@ -44,12 +44,13 @@ namespace Systems.Online.Steam.Social.Tasks
                     var friendList = new List<IPlayerProfile>();
                     // Walks the indices from count - 1 down to 0, so the list comes out in reverse
                     // of Steam's index order; a count of 0 gives an empty list rather than null.
-                    for (var i = SteamFriends.GetFriendCount(EFriendFlags.k_EFriendFlagAll) - 1; i >= 0; --i)
+                    // Only immediate friends: blocked, requested and ignored users are not friends.
+                    for (var i = SteamFriends.GetFriendCount(EFriendFlags.k_EFriendFlagImmediate) - 1; i >= 0; --i)
                     {
                         var friendProfile = new SteamPlayerProfile();
                         // Only the persona name is loaded here; the friend's avatar is never
                         // fetched, so each profile's Avatar stays empty and IsVaid stays false.
-                        friendProfile.Load(SteamFriends.GetFriendByIndex(i, EFriendFlags.k_EFriendFlagAll));
+                        friendProfile.Load(SteamFriends.GetFriendByIndex(i, EFriendFlags.k_EFriendFlagImmediate));
                         friendList.Add(friendProfile);
                     }
 

@@ -95,8 +95,20 @@ namespace Systems.Online.Steam.Statistics.Tasks
 
 		private void OnUserStatsReceived(UserStatsReceived_t callback)
 		{
-			// Reloads for the user named in the callback, and the task succeeds even if this
-			// reload still fails for some stats.
+			// Another user's stats leave the task pending; a failed request is an error. The task
+			// succeeds even if the reload still fails for some stats.
+			if(callback.m_steamIDUser != SteamUser.GetSteamID())
+			{
+				return;
+			}
+
+			if(callback.m_eResult != EResult.k_EResultOK)
+			{
+				mTaskError = new SteamError { Reason = ErrorReason.PlatformErr, Message = string.Format("Unable to retrieve stats: {0}", callback.m_eResult) };
+				SteamState = eSteamState.ResultError;
+				return;
+			}
+
 			mPlayerStats.Load(callback.m_steamIDUser);
 
 			mTaskResult = mPlayerStats;

@@ -56,8 +56,8 @@ namespace Systems.Online.Steam.Storage.Tasks
 						var fileBytes = new byte[fileSize];
 						int fileBytesLength = SteamRemoteStorage.FileRead(mFileName, fileBytes, fileSize);
 
-						// Only a zero count is an error; a short read is still written out in
-						// full-size buffer.
+						// Only a zero count is an error; a short read is written out with only the
+						// bytes read.
 						if(fileBytesLength == 0)
 						{
 							mTaskError = new SteamError
@@ -71,6 +71,7 @@ namespace Systems.Online.Steam.Storage.Tasks
 
 						// mFileName goes into Path.Combine, so a name that includes directories
 						// writes into subfolders of mDownFileDir.
+						System.Array.Resize(ref fileBytes, fileBytesLength);
 						IO.File.WriteAllBytes(IO.Path.Combine(mDownFileDir, mFileName), fileBytes);
 						FolderBrowserHelper.OpenFolder(mDownFileDir);
 

@@ -28,8 +28,8 @@ namespace Systems.Online.Steam.Storage.Tasks
 			// Position 40 stores 60 bytes.
 			byte[] buffer = new byte[data.Length - data.Position];
 			mData = new MemoryStream(buffer);
-			// A single Read call; the copy assumes the stream returns all requested bytes at once.
-			data.Read(buffer, 0, buffer.Length);
+			// Reads until the buffer is full, since one Read may return fewer bytes than asked.
+			data.ReadExactly(buffer, 0, buffer.Length);
 		}
 
 		protected void OnSteamStateChanged(SteamTask<string> task, eSteamState oldState, eSteamState newState)

@@ -70,8 +70,14 @@ namespace Systems.Online.Steam.UGC.Tasks
 				return;
 			}
 
-			// Success here reflects only the absence of IO failure, not the callback's result
-			// code.
+			// A creation that Steam refused (e.g. not logged on, or an invalid app id) is an error, with no item id.
+			if(pCallback.m_eResult != EResult.k_EResultOK)
+			{
+				mTaskError = new SteamError { Reason = ErrorReason.PlatformErr, Message = string.Format("Unable to create item: {0}", pCallback.m_eResult) };
+				SteamState = eSteamState.ResultError;
+				return;
+			}
+
 			mTaskResult = pCallback.m_nPublishedFileId.m_PublishedFileId;
 			SteamState = eSteamState.ResultSuccess;
 		}

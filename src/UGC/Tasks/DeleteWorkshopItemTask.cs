@@ -63,13 +63,20 @@ namespace Systems.Online.Steam.UGC.Tasks
 		}
 
 		/// <summary>
-		/// Only IO failure is treated as an error; the callback's result code is not checked.
+		/// IO failure and a delete that Steam refused (e.g. not the owner, no such item) are errors.
 		/// </summary>
 		void OnItemDeleteHandler(DeleteItemResult_t pCallback, bool bIOFailure)
 		{
 			if(bIOFailure)
 			{
 				mTaskError = SteamError.FeatureUnvailableErr;
+				SteamState = eSteamState.ResultError;
+				return;
+			}
+
+			if(pCallback.m_eResult != EResult.k_EResultOK)
+			{
+				mTaskError = new SteamError { Reason = ErrorReason.PlatformErr, Message = string.Format("Unable to delete item {0}: {1}", mItemID.m_PublishedFileId, pCallback.m_eResult) };
 				SteamState = eSteamState.ResultError;
 				return;
 			}

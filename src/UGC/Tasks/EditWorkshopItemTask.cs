@@ -107,16 +107,17 @@ namespace Systems.Online.Steam.UGC.Tasks
 				return;
 			}
 
-			// A result for a different item leaves the task pending, so it never completes on that
-			// callback. A submit that Steam refused (e.g. not the owner) is an error.
+			// A submit that Steam refused (e.g. not the owner) is an error, whatever item its
+			// result names. A success for a different item leaves the task pending, so it never
+			// completes on that callback.
+			if(pCallback.m_eResult != EResult.k_EResultOK)
+			{
+				mTaskError = new SteamError { Reason = ErrorReason.PlatformErr, Message = string.Format("Unable to update item {0}: {1}", mItemID.m_PublishedFileId, pCallback.m_eResult) };
+				SteamState = eSteamState.ResultError;
+				return;
+			}
 			if(pCallback.m_nPublishedFileId == mItemID)
 			{
-				if(pCallback.m_eResult != EResult.k_EResultOK)
-				{
-					mTaskError = new SteamError { Reason = ErrorReason.PlatformErr, Message = string.Format("Unable to update item {0}: {1}", mItemID.m_PublishedFileId, pCallback.m_eResult) };
-					SteamState = eSteamState.ResultError;
-					return;
-				}
 				SteamState = eSteamState.ResultSuccess;
 			}
 		}
