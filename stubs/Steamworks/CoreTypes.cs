@@ -93,6 +93,7 @@ namespace Steamworks
 		k_EResultNoConnection = 3,
 		k_EResultFileNotFound = 9,
 		k_EResultAccessDenied = 15,
+		k_EResultNotLoggedOn = 21,
 		k_EResultPending = 22,
 	}
 
@@ -101,6 +102,8 @@ namespace Steamworks
 	/// </summary>
 	public enum EFriendFlags
 	{
+		k_EFriendFlagBlocked = 0x01,
+		k_EFriendFlagImmediate = 0x04,
 		k_EFriendFlagAll = 0xFFFF,
 	}
 
