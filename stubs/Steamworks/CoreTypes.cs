@@ -90,7 +90,6 @@ namespace Steamworks
 		k_EResultNone = 0,
 		k_EResultOK = 1,
 		k_EResultFail = 2,
-		k_EResultNoConnection = 3,
 		k_EResultFileNotFound = 9,
 		k_EResultAccessDenied = 15,
 		k_EResultNotLoggedOn = 21,

@@ -25,7 +25,7 @@ namespace Steamworks
 
 		/// <summary>
 		/// Writes a fresh ticket (the Steam ID, the app ID, the handle and random bytes) into
-		/// ticket and posts GetAuthSessionTicketResponse_t for its handle (no connection while the
+		/// ticket and posts GetAuthSessionTicketResponse_t for its handle (not logged on while the
 		/// user is logged off).
 		/// </summary>
 		public static HAuthTicket GetAuthSessionTicket(byte[] ticket, int maxTicket, out uint ticketSize)
@@ -45,7 +45,7 @@ namespace Steamworks
 			SteamStandIn.Post(SteamStandIn.CurrentUser, new GetAuthSessionTicketResponse_t
 			{
 				m_hAuthTicket = handle,
-				m_eResult = BLoggedOn() ? EResult.k_EResultOK : EResult.k_EResultNoConnection
+				m_eResult = BLoggedOn() ? EResult.k_EResultOK : EResult.k_EResultNotLoggedOn
 			});
 			return handle;
 		}

@@ -65,7 +65,8 @@ namespace Systems.Online.Steam.Storage.Tasks
 
 						SteamState = eSteamState.ResultSuccess;
 
-						// return the data block
+						// return the data block, only the bytes read
+						System.Array.Resize(ref dataBlock, bytesRead);
 						mTaskResult = new SteamStorageObject(mFileName, mFileName, dataBlock);
 					}
 					break;
