@@ -79,10 +79,10 @@ namespace Tests
             public bool Chained = true;
             public CSteamID Party;
 
-            public Searcher(CSteamID user)
+            public Searcher(CSteamID user, int rating = 1200)
             {
                 User = user;
-                Player = new Player(user);
+                Player = new Player(user, rating);
                 Player.Do(h => h.Provider.MatchMaking.OnAutmatchStateMachineUpdated += (from, to) =>
                 {
                     // Each event names the state that the previous one entered.
@@ -238,6 +238,65 @@ namespace Tests
                 Assert.Equal(RequestStatus.Failed, a.Request.Status);
                 Assert.Equal((int)EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist, a.Request.Error.ErrorCode);
                 Assert.Equal(new[] { State.NotSearching }, a.States);
+            }
+        }
+
+        [Fact]
+        public void APlayerWhoCancelsAJoinIsNotLeftInTheLobby()
+        {
+            TestWorld.Reset();
+            using (var a = new Searcher(TestWorld.Ada))
+            using (var b = new Searcher(TestWorld.Grace))
+            {
+                var created = a.Player.Do(h => { var r = h.Provider.MatchMakingHost.CreateLobby(new Beacon { Name = "plain" }); r.Execute(); return r; });
+                Assert.True(a.Player.WaitUntil(h => created.IsComplete(), 5));
+                var lobby = new CSteamID(ulong.Parse(created.Result.Id));
+                // Cancelled before Steam answers the join, then after joining a lobby that has no
+                // automatch teams yet.
+                foreach (bool joined in new[] { false, true })
+                {
+                    b.Player.Do(h =>
+                    {
+                        b.Request = h.Provider.MatchMaking.JoinAutomatch(lobby.m_SteamID, h.Features.Player.MMRValues);
+                        b.Request.Execute();
+                        if (!joined)
+                            b.Request.Terminate();
+                    });
+                    if (joined)
+                    {
+                        Assert.True(b.Player.WaitUntil(h => b.States.Last() == State.AlliesPrepare, 5));
+                        b.Player.Do(h => b.Request.Terminate());
+                    }
+                    Assert.True(b.Player.WaitUntil(h => b.Request.Status == RequestStatus.Failed, 5));
+                    Assert.Equal(1, SteamMatchmaking.GetNumLobbyMembers(lobby));
+                }
+            }
+        }
+
+        [Fact]
+        public void ARankedSearchTakesTheClosestRatedLobbyAndAGameLobbyThatRefusesEntryIsNoMatch()
+        {
+            TestWorld.Reset();
+            var carol = SteamStandIn.AddUser(76561198000000003, "Carol");
+            // Ada and Grace are rated too far apart for each other; Carol fits both, Grace closer.
+            using (var a = new Searcher(TestWorld.Ada, 1000))
+            using (var b = new Searcher(TestWorld.Grace, 1120))
+            using (var c = new Searcher(carol, 1090))
+            {
+                a.Start("Ranked1V1", MatchType.Ranked);
+                Assert.True(a.Player.WaitUntil(h => a.States.Contains(State.WaitingForOpponents), 10));
+                b.Start("Ranked1V1", MatchType.Ranked);
+                Assert.True(b.Player.WaitUntil(h => b.States.Contains(State.WaitingForOpponents), 10));
+                c.Start("Ranked1V1", MatchType.Ranked);
+                Assert.True(c.Player.WaitUntil(h => c.States.Contains(State.WaitingForSearchComplete), 10));
+                Assert.Equal(b.Party.m_SteamID.ToString(), c.Player.Do(h => h.Provider.MatchMaking.AutomatchLobby.Id));
+
+                // Steam refuses Carol's entry to the game lobby that Grace creates next.
+                SteamStandIn.RefuseNextJoin(carol, EChatRoomEnterResponse.k_EChatRoomEnterResponseFull);
+                Assert.True(c.Player.WaitUntil(h => c.States.Last() == State.NotSearching, 10));
+                Log("C", c);
+                Assert.Equal(RequestStatus.Failure, c.Request.Status);
+                Assert.Null(c.Request.Result);
             }
         }
 

@@ -175,11 +175,15 @@ namespace Systems.Online.Steam.MatchMaking
 
                 var commonData = CommonData;
 
-                // The first event for a member wins. A duplicate join does not overwrite a pending
-                // leave.
+                // A join for a member with a pending leave cancels that entry, as a leave cancels a
+                // pending join. A duplicate join changes nothing.
                 if (!commonData.PendingPlayerTransitions.ContainsKey(memberNo))
                 {
                     commonData.PendingPlayerTransitions.Add(memberNo, true);
+                }
+                else if (!commonData.PendingPlayerTransitions[memberNo])
+                {
+                    commonData.PendingPlayerTransitions.Remove(memberNo);
                 }
             }
         }

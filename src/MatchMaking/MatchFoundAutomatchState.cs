@@ -215,8 +215,13 @@ namespace Systems.Online.Steam.MatchMaking
 				return;
 			}
 
-			// Unlike creation, the enter response code is not checked here; only an IO failure
-			// counts as an error.
+			// A refused entry, such as a full or missing lobby, is an error like a failed creation.
+			if ((EChatRoomEnterResponse)pCallback.m_EChatRoomEnterResponse != EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)
+			{
+				OnMatchmakingError();
+				return;
+			}
+
 			mGameLobby = new SteamGameLobby(pCallback.m_ulSteamIDLobby);
 			AutomatchStateData data = CommonData;
 			int localTeamId;

@@ -221,16 +221,16 @@ namespace Systems.Online.Steam.MatchMaking
 
                         if (clientMMR >= minMMR && clientMMR <= maxMMR)
                         {
-                            // The first accepted lobby never gets MinMMRDiff set here. Only later
-                            // candidates get it before CompareRanked.
+                            // Every accepted lobby, the first too, gets its MinMMRDiff before
+                            // CompareRanked.
+                            lobbyEvaluationInfo.MinMMRDiff = Math.Abs(hostMMR - clientMMR);
+
                             if (bestMatchedLobby.Lobby == null)
                             {
                                 bestMatchedLobby = lobbyEvaluationInfo;
                             }
                             else
                             {
-                                lobbyEvaluationInfo.MinMMRDiff = Math.Abs(hostMMR - clientMMR);
-
                                 if (LobbyEvaluationInfo.CompareRanked(lobbyEvaluationInfo, bestMatchedLobby, evaluationState, mCurrentPlaylistBitmask) == LobbyCompareResult.Better)
                                 {
                                     bestMatchedLobby = lobbyEvaluationInfo;

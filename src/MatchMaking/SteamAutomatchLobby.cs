@@ -416,7 +416,9 @@ namespace Systems.Online.Steam.MatchMaking
 
         public void Leave()
         {
-            if (mTeamInfo == null) return;
+            // Shared data is set up on every lobby that was joined and cleared here, so only a
+            // lobby already left, or never joined, returns early.
+            if (SteamSharedData == null) return;
             OnLocalPlayerLeaveLobby?.Invoke();
             ClearEvent();
             mLobbyDataUpdate.Dispose();
@@ -732,7 +734,7 @@ namespace Systems.Online.Steam.MatchMaking
                     {
                         automatchLobbyMember.Playlist = text;
                         team.Members[strMemberId] = automatchLobbyMember;
-                        shouldCalculateMMR = SetPlaylist();
+                        shouldCalculateMMR |= SetPlaylist();
                     }
                     PlayerLoadoutRoster playerLoadoutRoster = PlayerGroupMetaDataParseUtils.ParseDataStructFromString(SteamMatchmaking.GetLobbyMemberData(SteamId, csteamId, kPlayerLoadoutRosterKey), PlayerLoadoutRoster.kEmptyRoster);
                     if (playerLoadoutRoster.Faction != PlayerLoadoutRoster.kEmptyRoster.Faction)

@@ -128,8 +128,8 @@ namespace Systems.Online.Steam.MatchMaking
         /// </summary>
         public void SetLocalPlayerMetaData(string key, string value)
         {
-            // Writes go to Steam's member data for this client only. The local cache is filled
-            // later, when the value is read back through GetPlayerMetaData.
+            // Writes go to Steam's member data for this client only, and the local cache takes
+            // the written value, so an unchanged value is not written again.
             lock (mLockObject)
             {
                 if (IsContainPlayerMetaData(LocalPlayerID, key) && mPerPlayerMetaData[LocalPlayerID][key].Equals(value))
@@ -138,6 +138,7 @@ namespace Systems.Online.Steam.MatchMaking
                 }
 
                 SteamMatchmaking.SetLobbyMemberData(LobbySteamID, key, value);
+                UpdatePlayerMetaData(LocalPlayerID, key, value);
             }
         }
 
@@ -475,7 +476,7 @@ namespace Systems.Online.Steam.MatchMaking
             return mPerPlayerMetaData.ContainsKey(playerID) &&
                     mPerPlayerMetaData[playerID] != null && 
                     mPerPlayerMetaData[playerID].ContainsKey(key) &&
-                    string.IsNullOrEmpty(mPerPlayerMetaData[playerID][key]);
+                    !string.IsNullOrEmpty(mPerPlayerMetaData[playerID][key]);
         }
 
         private void UpdatePlayerMetaData(NetworkPlayerID memberID, string key, string value)

@@ -23,8 +23,9 @@ namespace Steamworks
 		}
 
 		/// <summary>
-		/// Refused when the lobby is missing, not joinable or full; on entering, the members get
-		/// LobbyChatUpdate_t (Entered) and the joiner the lobby's LobbyDataUpdate_t after LobbyEnter_t.
+		/// Refused when the lobby is missing, not joinable or full, or once as a test asked
+		/// (RefuseNextJoin); on entering, the members get LobbyChatUpdate_t (Entered) and the joiner
+		/// the lobby's LobbyDataUpdate_t after LobbyEnter_t.
 		/// </summary>
 		public static SteamAPICall_t JoinLobby(CSteamID lobbyId)
 		{
@@ -33,7 +34,12 @@ namespace Steamworks
 				var user = SteamStandIn.CurrentUser;
 				var lobby = SteamStandIn.FindLobby(lobbyId);
 				var response = EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess;
-				if (lobby == null)
+				EChatRoomEnterResponse refused;
+				if (SteamStandIn.RefusedJoins.Remove(user.m_SteamID, out refused))
+				{
+					response = refused;
+				}
+				else if (lobby == null)
 				{
 					response = EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
 				}

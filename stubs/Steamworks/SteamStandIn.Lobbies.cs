@@ -50,6 +50,8 @@ namespace Steamworks
 		// Each user's incoming P2P packets (sender, bytes) in arrival order, so ordered per pair of users.
 		static readonly Dictionary<ulong, List<KeyValuePair<CSteamID, byte[]>>> mPackets = new Dictionary<ulong, List<KeyValuePair<CSteamID, byte[]>>>();
 		static ulong mNextLobbyId = kFirstLobbyId;
+		// Users whose next JoinLobby Steam refuses, with its answer.
+		internal static readonly Dictionary<ulong, EChatRoomEnterResponse> RefusedJoins = new Dictionary<ulong, EChatRoomEnterResponse>();
 
 		internal static Lobby NewLobby(CSteamID owner, ELobbyType type, int memberLimit)
 		{
@@ -139,9 +141,20 @@ namespace Steamworks
 			}
 		}
 
+		/// <summary>
+		/// Makes Steam refuse the user's next lobby entry with the answer, as when the lobby filled
+		/// up or went away meanwhile.
+		/// </summary>
+		public static void RefuseNextJoin(CSteamID user, EChatRoomEnterResponse response)
+		{
+			lock (Sync)
+				RefusedJoins[user.m_SteamID] = response;
+		}
+
 		static partial void ResetLobbies()
 		{
 			Lobbies.Clear();
+			RefusedJoins.Clear();
 			mSearches.Clear();
 			mPackets.Clear();
 			mNextLobbyId = kFirstLobbyId;

@@ -88,8 +88,10 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
 
                 case eSteamState.Complete:
                     {
-                        // Runs on every completion path, so the prepare lobby is left and the
-                        // state machine is released even after success.
+                        // Runs on every completion path, so the join handler is released, the
+                        // prepare lobby is left and the state machine is released even after
+                        // success.
+                        UnregisterCallbacks();
                         ShutdownAutomatchStateMachine();
                     }
                     break;
@@ -192,11 +194,15 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
         private void OnLobbyEnter(LobbyEnter_t pCallback, bool IOFailure)
         {
             // We were interrupted by the cancel button fired while awaiting the lobby entry response.
-            // We don't do anything other than flag the task as failed.
+            // We only flag the task as failed and leave a lobby that the join entered.
             if (mTaskError == SteamError.CancelledErr)
             {
-                // A late response after a cancel is ignored. The lobby is not set up and the error
-                // stays CancelledErr.
+                // A late response after a cancel sets no lobby up, and the error stays
+                // CancelledErr.
+                if (!IOFailure && (EChatRoomEnterResponse)pCallback.m_EChatRoomEnterResponse == EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)
+                {
+                    SteamMatchmaking.LeaveLobby(new CSteamID(pCallback.m_ulSteamIDLobby));
+                }
                 SteamState = eSteamState.ResultError;
                 return;
             }
@@ -237,8 +243,8 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
             // OnStateTransition.
             mAutomatchStateMachine.StartFSM(new AlliesPrepareState(lobby, mLocalPlayerMMRStats));
 
-            // The join response arrives once, so its handler is released here rather than on
-            // Complete.
+            // The join response arrives once, so its handler is released here; Complete releases
+            // it on the other paths.
             mLobbyEnterHandler.Dispose();
         }
     }
