@@ -242,7 +242,7 @@ namespace Tests
         }
 
         [Fact]
-        public void APlayerWhoCancelsAJoinIsNotLeftInTheLobby()
+        public void APlayerWhoCancelsAJoinOrASearchIsNotLeftInItsLobby()
         {
             TestWorld.Reset();
             using (var a = new Searcher(TestWorld.Ada))
@@ -270,6 +270,16 @@ namespace Tests
                     Assert.True(b.Player.WaitUntil(h => b.Request.Status == RequestStatus.Failed, 5));
                     Assert.Equal(1, SteamMatchmaking.GetNumLobbyMembers(lobby));
                 }
+
+                // An automatch cancelled before Steam creates its party lobby (the next id) leaves it.
+                b.Player.Do(h =>
+                {
+                    b.Request = h.Provider.MatchMaking.Automatch(new Lobby { Playlist = "Casual1V1" }, h.Features.Player.MMRValues);
+                    b.Request.Execute();
+                    b.Request.Terminate();
+                });
+                Assert.True(b.Player.WaitUntil(h => b.Request.Status == RequestStatus.Failed, 5));
+                Assert.Equal(0, SteamMatchmaking.GetNumLobbyMembers(new CSteamID(lobby.m_SteamID + 1)));
             }
         }
 

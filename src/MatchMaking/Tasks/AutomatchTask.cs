@@ -255,9 +255,14 @@ namespace Systems.Online.Steam.MatchMaking.Tasks
 		// team, then starts the state machine in PrepareInLobby.
 		private void OnLobbyCreated(LobbyCreated_t result, bool ioFailure)
 		{
-			// Until the state machine exists, a cancel is only seen here.
+			// Until the state machine exists, a cancel is only seen here; a lobby created meanwhile
+			// is left.
 			if (mTaskError == SteamError.CancelledErr)
 			{
+				if (!ioFailure && result.m_eResult == EResult.k_EResultOK)
+				{
+					SteamMatchmaking.LeaveLobby(new CSteamID(result.m_ulSteamIDLobby));
+				}
 				SteamState = eSteamState.ResultError;
 				return;
 			}
